@@ -13,7 +13,7 @@ namespace PrintApp
     {
         private void SelectParty(bool payer)
         {
-            SaveInputRecord();
+            SaveInputRecord(false);
             _checkRegistryStore.Load();
             var parties = payer ? _checkRegistryStore.Data.Payers : _checkRegistryStore.Data.Payees;
             if (parties.Count == 0)
@@ -46,16 +46,16 @@ namespace PrintApp
                     _inputPayeeBank.Text = dialog.SelectedParty.Bank;
                 }
 
-                SaveInputRecord();
+                SaveInputRecord(false);
                 LoadRecordToInputs();
             }
         }
 
         private void OpenPartyManager(int initialTabIndex = 0)
         {
-            if (_showingRegistryGrid && _registeredPrintView != RegisteredPrintView.Other)
+            if (_showingRegistryGrid && _registeredPrintView != RegisteredPrintView.None)
             {
-                SaveInputRecord();
+                SaveInputRecord(false);
             }
 
             using (var dialog = new PartyManageDialog(_checkRegistryStore, initialTabIndex))
@@ -79,6 +79,11 @@ namespace PrintApp
 
         private void ShowRegistryGrid(bool loadDefaultView = true)
         {
+            if (loadDefaultView)
+            {
+                LoadRegisteredView(_registeredPrintView == RegisteredPrintView.None ? RegisteredPrintView.Check : _registeredPrintView, promptForEntry: false);
+            }
+
             if (_registeredRecords == null || _registeredRecords.Count == 0)
             {
                 _checkRegistryStore.Load();
@@ -97,10 +102,6 @@ namespace PrintApp
             BindRegistryGrid();
             LoadRecordToInputs();
             UpdateRegistryStatus();
-            if (loadDefaultView)
-            {
-                LoadRegisteredView(_registeredPrintView == RegisteredPrintView.Other ? RegisteredPrintView.Check : _registeredPrintView, dataChanged: false);
-            }
         }
 
         private void BindRegistryGrid()
@@ -593,7 +594,7 @@ namespace PrintApp
             }
             InsertRegisteredRecordAtTop(record);
             SelectRegistryRow(0);
-            SyncRegistryGridToStore(refreshData: true);
+            SyncRegistryGridToStore(save: true);
             RefreshRegisteredPrintData();
         }
 
@@ -627,7 +628,7 @@ namespace PrintApp
             PrepareCopiedRecord(copy);
             InsertRegisteredRecordAtTop(copy);
             SelectRegistryRow(0);
-            SyncRegistryGridToStore(refreshData: true);
+            SyncRegistryGridToStore(save: true);
             RefreshRegisteredPrintData();
         }
 
@@ -666,7 +667,7 @@ namespace PrintApp
             {
                 _registeredRecords.Remove(item);
             }
-            SyncRegistryGridToStore(refreshData: true);
+            SyncRegistryGridToStore(save: true);
             RefreshRegisteredPrintData();
             if (_showingRegistryGrid && _dataGrid.Rows.Count > 0)
             {
@@ -676,7 +677,7 @@ namespace PrintApp
 
         private void AddDataRecord()
         {
-            if (_registeredPrintView != RegisteredPrintView.Other)
+            if (_registeredPrintView != RegisteredPrintView.None)
             {
                 AddRegisteredDataRecord();
                 return;
@@ -687,7 +688,7 @@ namespace PrintApp
 
         private void EditDataRecord()
         {
-            if (_registeredPrintView != RegisteredPrintView.Other)
+            if (_registeredPrintView != RegisteredPrintView.None)
             {
                 EditRegisteredDataRecord();
                 return;
@@ -698,7 +699,7 @@ namespace PrintApp
 
         private void CopyDataRecord()
         {
-            if (_registeredPrintView != RegisteredPrintView.Other)
+            if (_registeredPrintView != RegisteredPrintView.None)
             {
                 CopyRegisteredDataRecord();
                 return;
@@ -709,7 +710,7 @@ namespace PrintApp
 
         private void DeleteDataRecords()
         {
-            if (_registeredPrintView != RegisteredPrintView.Other)
+            if (_registeredPrintView != RegisteredPrintView.None)
             {
                 DeleteRegisteredDataRecords();
                 return;
@@ -720,7 +721,7 @@ namespace PrintApp
 
         private void VoidDataRecords()
         {
-            if (_registeredPrintView == RegisteredPrintView.Other && !_showingRegistryGrid)
+            if (_registeredPrintView == RegisteredPrintView.None && !_showingRegistryGrid)
             {
                 MessageBox.Show("作废功能用于支票、进账单等登记数据。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
@@ -766,7 +767,7 @@ namespace PrintApp
                 return;
             }
 
-            var view = _registeredPrintView == RegisteredPrintView.Other ? RegisteredPrintView.Check : _registeredPrintView;
+            var view = _registeredPrintView == RegisteredPrintView.None ? RegisteredPrintView.Check : _registeredPrintView;
             if (ShowQuickEntryDialog(view, record))
             {
                 RefreshRegisteredPrintData();

@@ -310,9 +310,9 @@ namespace PrintApp
             // refresh the grid and the print data.
             var propertyName = _dataGrid.Columns[e.ColumnIndex].DataPropertyName;
             if (propertyName == nameof(CheckRecord.PayerName))
-                FillPartyInfo(record, isPayer: true);
+                FillPartyInfo(record, payer: true);
             else if (propertyName == nameof(CheckRecord.PayeeName))
-                FillPartyInfo(record, isPayer: false);
+                FillPartyInfo(record, payer: false);
 
             _dataGrid.Refresh();
             RefreshRegisteredPrintData();
@@ -378,7 +378,7 @@ namespace PrintApp
                 if (_dataGrid.Rows[rowIndex].DataBoundItem is CheckRecord record)
                 {
                     record.PrintDate = selectedDate;
-                    SyncRegistryGridToStore(updatePrintFile: true);
+                    SyncRegistryGridToStore(save: true);
                     _dataGrid.Refresh();
                     RefreshRegisteredPrintData();
                     // Reselection is clamped in case syncing shrank the grid: with 3 rows left and
@@ -486,7 +486,7 @@ namespace PrintApp
             // The record is saved first, then copied back into the row so date parts and amount
             // text are regenerated. Typing "¥1,200.50" stores 1200.5 on the record and shows
             // "1200.5" in the cell.
-            SyncRegistryGridToStore(updatePrintFile: true);
+            SyncRegistryGridToStore(save: true);
 
             if (_registeredPrintView == RegisteredPrintView.Deposit)
                 ApplyRecordToDepositRow(record, row);
@@ -605,8 +605,8 @@ namespace PrintApp
 
             // Party details are filled only after both names are assigned, so the lookups see the
             // edited names.
-            FillPartyInfo(record, isPayer: true);
-            FillPartyInfo(record, isPayer: false);
+            FillPartyInfo(record, payer: true);
+            FillPartyInfo(record, payer: false);
         }
 
         private void ApplyCheckRowToRecord(DataRow row, CheckRecord record)
@@ -632,8 +632,8 @@ namespace PrintApp
                 record.Amount = amount;
             }
 
-            FillPartyInfo(record, isPayer: true);
-            FillPartyInfo(record, isPayer: false);
+            FillPartyInfo(record, payer: true);
+            FillPartyInfo(record, payer: false);
         }
 
         private void ApplySettlementRowToRecord(DataRow row, CheckRecord record)
@@ -665,8 +665,8 @@ namespace PrintApp
                 record.Amount = amount;
             }
 
-            FillPartyInfo(record, isPayer: true);
-            FillPartyInfo(record, isPayer: false);
+            FillPartyInfo(record, payer: true);
+            FillPartyInfo(record, payer: false);
         }
 
         private static void ApplyRecordToDepositRow(CheckRecord record, DataRow row)

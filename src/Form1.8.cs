@@ -109,13 +109,5 @@ namespace PrintApp
             ClientSize = new Size(800, 450);
             Text = "阿明的打印软件";
         }
-
-        private enum RegisteredPrintView
-        {
-            None,
-            Check,
-            Deposit,
-            Settlement
-        }
     }
 }

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Windows.Forms;
 using PrintApp.Models;
-using PrintApp.Rendering;
 using PrintApp.Services;
 
 namespace PrintApp

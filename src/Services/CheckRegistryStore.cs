@@ -23,7 +23,6 @@ public class CheckRegistryStore
 
     public CheckRegistryStore()
     {
-        ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
         var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VelnerenPrintApp");
         Directory.CreateDirectory(dir);
         FilePath = Path.Combine(dir, "check_registry.db");

@@ -8,11 +8,6 @@ namespace PrintApp.Services
 {
     public static class ExcelReader
     {
-        static ExcelReader()
-        {
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
-        }
-
         public static DataTable ReadExcelFile(string filePath)
         {
             if (!File.Exists(filePath))

@@ -1,0 +1,104 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace PrintApp
+{
+    /// <summary>
+    /// 选择一个日期。单击月历中的日期即确定；也可用键盘移动后按确定。
+    /// Its size is final after construction, so callers can place it next to a grid cell.
+    /// </summary>
+    public class DatePickerDialog : Form
+    {
+        private readonly MonthCalendar _calendar = new()
+        {
+            Name = "calendar",
+            MaxSelectionCount = 1,
+            ShowToday = true,
+            ShowTodayCircle = true,
+            Location = new Point(12, 12)
+        };
+
+        public DateTime SelectedDate { get; private set; }
+
+        public DatePickerDialog(DateTime date)
+        {
+            SelectedDate = ClampToCalendar(date.Date);
+            InitializeComponent();
+            _calendar.SetDate(SelectedDate);
+        }
+
+        private void InitializeComponent()
+        {
+            Text = "选择日期";
+            AutoScaleMode = AutoScaleMode.None;
+            StartPosition = FormStartPosition.CenterParent;
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            MaximizeBox = false;
+            MinimizeBox = false;
+            ShowInTaskbar = false;
+            Font = new Font("微软雅黑", 9F);
+
+            Controls.Add(_calendar);
+            // A mouse pick on a day closes the dialog at once; keyboard moves only change the date.
+            _calendar.DateSelected += (_, _) => Accept();
+
+            var cancel = CreateDialogButton("取消", 76);
+            cancel.Name = "cancelButton";
+            cancel.DialogResult = DialogResult.Cancel;
+            var ok = CreateDialogButton("确定", 76);
+            ok.Name = "okButton";
+            ok.Click += (_, _) => Accept();
+
+            var width = Math.Max(_calendar.Width, ok.Width + cancel.Width + 8) + 24;
+            var buttonTop = _calendar.Bottom + 10;
+            cancel.Location = new Point(width - 12 - cancel.Width, buttonTop);
+            ok.Location = new Point(cancel.Left - 8 - ok.Width, buttonTop);
+            Controls.Add(ok);
+            Controls.Add(cancel);
+
+            ClientSize = new Size(width, buttonTop + ok.Height + 12);
+            AcceptButton = ok;
+            CancelButton = cancel;
+        }
+
+        private void Accept()
+        {
+            SelectedDate = _calendar.SelectionStart.Date;
+            DialogResult = DialogResult.OK;
+            Close();
+        }
+
+        private DateTime ClampToCalendar(DateTime date)
+        {
+            if (date < _calendar.MinDate)
+                return DateTime.Today;
+            if (date > _calendar.MaxDate)
+                return DateTime.Today;
+            return date;
+        }
+
+        private static Button CreateDialogButton(string text, int width)
+        {
+            var font = new Font("微软雅黑", 9.5F);
+            var textSize = TextRenderer.MeasureText(text, font);
+            var buttonWidth = Math.Max(width, textSize.Width + 40);
+            var button = new Button
+            {
+                Text = text,
+                Width = buttonWidth,
+                Height = 34,
+                FlatStyle = FlatStyle.Flat,
+                BackColor = Color.FromArgb(248, 250, 252),
+                ForeColor = Color.FromArgb(51, 65, 85),
+                Font = font,
+                Cursor = Cursors.Hand
+            };
+            button.FlatAppearance.BorderColor = Color.FromArgb(203, 213, 225);
+            button.FlatAppearance.BorderSize = 1;
+            button.FlatAppearance.MouseOverBackColor = Color.FromArgb(226, 232, 240);
+            button.FlatAppearance.MouseDownBackColor = Color.FromArgb(203, 213, 225);
+            return button;
+        }
+    }
+}
