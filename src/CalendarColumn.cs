@@ -158,6 +158,10 @@ namespace PrintApp
     /// </summary>
     public class CalendarEditingControl : DateTimePicker, IDataGridViewEditingControl
     {
+        // The drop-down month stays at 8 pt: Mono draws no day numbers once they outgrow their
+        // cells, which the grid's 9 pt font does under a non-Chinese locale.
+        private static readonly Font DropDownFont = new("微软雅黑", 8F);
+
         private bool _loading;
         private bool _hasDate;
 
@@ -165,6 +169,7 @@ namespace PrintApp
         {
             Format = DateTimePickerFormat.Custom;
             CustomFormat = CalendarColumn.DateFormat;
+            CalendarFont = DropDownFont;
         }
 
         public DataGridView EditingControlDataGridView { get; set; }
@@ -214,14 +219,9 @@ namespace PrintApp
         public void ApplyCellStyleToEditingControl(DataGridViewCellStyle dataGridViewCellStyle)
         {
             if (dataGridViewCellStyle.Font != null)
-            {
                 Font = dataGridViewCellStyle.Font;
-                CalendarFont = dataGridViewCellStyle.Font;
-            }
-            if (!dataGridViewCellStyle.ForeColor.IsEmpty)
-                CalendarForeColor = dataGridViewCellStyle.ForeColor;
-            if (dataGridViewCellStyle.BackColor.A == 255)
-                CalendarMonthBackground = dataGridViewCellStyle.BackColor;
+            // Mono hands the picker's font on to its drop-down month, so that is set again after.
+            CalendarFont = DropDownFont;
         }
 
         public bool EditingControlWantsInputKey(Keys keyData, bool dataGridViewWantsInputKey)

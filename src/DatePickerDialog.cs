@@ -14,6 +14,9 @@ namespace PrintApp
         {
             Name = "calendar",
             MaxSelectionCount = 1,
+            // Mono draws no day numbers once the text outgrows its day cells, which 9 pt does
+            // under a non-Chinese locale; 8 pt fits everywhere.
+            Font = new Font("微软雅黑", 8F),
             ShowToday = true,
             ShowTodayCircle = true,
             Location = new Point(12, 12)
@@ -26,6 +29,9 @@ namespace PrintApp
             SelectedDate = ClampToCalendar(date.Date);
             InitializeComponent();
             _calendar.SetDate(SelectedDate);
+            // Hooked after the first SetDate so setting the start date cannot close the dialog.
+            // A mouse pick on a day closes it at once; keyboard moves only change the date.
+            _calendar.DateSelected += (_, _) => Accept();
         }
 
         private void InitializeComponent()
@@ -40,8 +46,6 @@ namespace PrintApp
             Font = new Font("微软雅黑", 9F);
 
             Controls.Add(_calendar);
-            // A mouse pick on a day closes the dialog at once; keyboard moves only change the date.
-            _calendar.DateSelected += (_, _) => Accept();
 
             var cancel = CreateDialogButton("取消", 76);
             cancel.Name = "cancelButton";

@@ -148,6 +148,10 @@ namespace PrintApp
             footer.Controls.Add(cancel);
             footer.Controls.Add(ok);
 
+            header.TabIndex = 0;
+            subjectPanel.TabIndex = 1;
+            footer.TabIndex = 2;
+
             // Docking runs from the last added control back, so the fill panel goes in first.
             Controls.Add(subjectPanel);
             Controls.Add(sectionLabel);
@@ -261,13 +265,15 @@ namespace PrintApp
             return amount.ToString("#,0.00", CultureInfo.InvariantCulture);
         }
 
+        // Anchored left and right only, a box keeps its own height and sits centred in its row,
+        // level with its label.
         private static TextBox NewTextBox(string name) => new()
         {
             Name = name,
-            Dock = DockStyle.Fill,
+            Anchor = AnchorStyles.Left | AnchorStyles.Right,
             BorderStyle = BorderStyle.FixedSingle,
             Font = new Font("微软雅黑", 9.5F),
-            Margin = new Padding(0, 4, 12, 4)
+            Margin = new Padding(0, 0, 12, 0)
         };
 
         private static Button CreateDialogButton(string text, int width)

@@ -38,7 +38,7 @@ namespace PrintApp
             Text = "修改字段值";
             AutoScaleDimensions = new SizeF(96F, 96F);
             AutoScaleMode = AutoScaleMode.Dpi;
-            Size = new Size(520, 330);
+            Size = new Size(520, 344);
             StartPosition = FormStartPosition.CenterParent;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
@@ -57,7 +57,7 @@ namespace PrintApp
             body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             body.RowStyles.Add(new RowStyle(SizeType.Absolute, 34));
             body.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-            body.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
+            body.RowStyles.Add(new RowStyle(SizeType.Absolute, 44));
 
             body.Controls.Add(NewLabel("字段"), 0, 0);
             body.Controls.Add(new Label
@@ -81,7 +81,8 @@ namespace PrintApp
                 Text = "只改当前行打印时的显示值，不改动表格数据；“清除覆盖”恢复为表格中的值。",
                 Dock = DockStyle.Fill,
                 AutoSize = false,
-                TextAlign = ContentAlignment.MiddleLeft,
+                TextAlign = ContentAlignment.TopLeft,
+                Padding = new Padding(0, 4, 0, 0),
                 ForeColor = Color.FromArgb(100, 116, 139)
             }, 1, 2);
 

@@ -216,7 +216,7 @@ public partial class Form1 : Form
     {
         var area = new Panel { Dock = DockStyle.Fill, Padding = new Padding(10), Visible = false };
 
-        var sidebar = new Panel { Dock = DockStyle.Left, Width = ScaleForDpi(340), AutoScroll = true, Padding = new Padding(0, 0, 10, 0) };
+        var sidebar = new Panel { Dock = DockStyle.Left, Width = ScaleForDpi(370), AutoScroll = true, Padding = new Padding(0, 0, 10, 0) };
         _infoTextBox = new TextBox
         {
             Multiline = true,

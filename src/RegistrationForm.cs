@@ -13,6 +13,7 @@ public class RegistrationForm : Form
     public RegistrationForm()
     {
         InitializeComponent();
+        CreateHandle();
 
         _ = Task.Run(() =>
         {
