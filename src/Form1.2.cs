@@ -132,6 +132,8 @@ namespace PrintApp
         private void BindGeneratedSheetGrid(RegisteredPrintView view)
         {
             _showingRegistryGrid = false;
+            // Binding selects the grid's first row; the caller's current row is kept.
+            var currentRowIndex = _currentRowIndex;
             _dataGrid.SuspendLayout();
             try
             {
@@ -139,6 +141,7 @@ namespace PrintApp
                 _dataGrid.Columns.Clear();
                 _dataGrid.DataSource = _excelData;
                 ConfigureGeneratedGridEditability(view);
+                _currentRowIndex = currentRowIndex;
                 SyncRowSelectorWithGrid();
                 ApplyFixedColumnWidths();
             }

@@ -142,8 +142,9 @@ namespace PrintApp
         /// </summary>
         private void OnChangeSheet(object sender, EventArgs e)
         {
-            // Re-reading needs a previously loaded workbook that still exists on disk.
-            if (string.IsNullOrEmpty(_excelPath) || !File.Exists(_excelPath))
+            // Re-reading needs a previously loaded workbook that still exists on disk; the
+            // register's database, which _excelPath names while no workbook is loaded, is not one.
+            if (string.IsNullOrEmpty(_excelPath) || !IsExcelFile(_excelPath) || !File.Exists(_excelPath))
             {
                 MessageBox.Show("请先打开一个 Excel 文件", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
@@ -306,14 +307,15 @@ namespace PrintApp
             if (_dataGrid.Rows[e.RowIndex].DataBoundItem is not CheckRecord record)
                 return;
 
-            // Only payer and payee name edits trigger a party lookup. Edits to other columns just
-            // refresh the grid and the print data.
+            // Only payer and payee name edits trigger a party lookup. Every edit is saved, then
+            // the grid and the print data are refreshed.
             var propertyName = _dataGrid.Columns[e.ColumnIndex].DataPropertyName;
             if (propertyName == nameof(CheckRecord.PayerName))
                 FillPartyInfo(record, payer: true);
             else if (propertyName == nameof(CheckRecord.PayeeName))
                 FillPartyInfo(record, payer: false);
 
+            SyncRegistryGridToStore(save: true);
             _dataGrid.Refresh();
             RefreshRegisteredPrintData();
         }

@@ -3,9 +3,9 @@
  * outlines, and as printed pages for one spreadsheet row or a batch of rows. The preview path
  * works in template pixel units scaled to fit the panel. The print path converts the template size
  * to hundredths of an inch and picks a matching printer paper size or a custom one. It then draws
- * through PrintPage at 100 / DPI. Before printing, voided grid rows are skipped or refused. After
- * pd.Print returns, MarkRegisteredRowsPrinted stamps the register and copies the saved timestamps
- * back into _registeredRecords so the grid shows them.
+ * through PrintPage in points, at 72 / DPI. Before printing, voided grid rows are skipped or
+ * refused. After pd.Print returns, MarkRegisteredRowsPrinted stamps the register and copies the
+ * saved timestamps back into _registeredRecords so the grid shows them.
  */
 using System;
 using System.Collections.Generic;
@@ -775,7 +775,7 @@ namespace PrintApp
                 if (e.Graphics == null || _template == null) return;
                 var data = GetRowData(_currentRowIndex);
 
-                PrintPage(e.Graphics, data);
+                PrintPage(e.Graphics, data, pd.PrintController?.IsPreview == true);
             };
 
             return pd;
@@ -848,7 +848,7 @@ namespace PrintApp
             return bestMatch;
         }
 
-        private void PrintPage(Graphics g, Dictionary<string, string> data)
+        private void PrintPage(Graphics g, Dictionary<string, string> data, bool preview = false)
         {
             if (_template == null) return;
 
@@ -886,10 +886,12 @@ namespace PrintApp
             }
             else
             {
-                // The printer Graphics uses hundredths of an inch, so template pixels are scaled
-                // by 100 / DPI. Example: at 96 DPI the scale is about 1.042, so 96 pixels print as
-                // one inch.
-                scale = 100f / effectiveDpi;
+                // A printer page is drawn in points, so template pixels are scaled by 72 / DPI:
+                // at 96 DPI 0.75, so 96 pixels print as one inch. In the printer's default
+                // hundredths of an inch libgdiplus puts text at 100/72 of its place. The preview
+                // page is a bitmap of hundredths of an inch, where text stands right: 100 / DPI.
+                if (!preview) g.PageUnit = GraphicsUnit.Point;
+                scale = (preview ? 100f : 72f) / effectiveDpi;
                 DrawItemsToGraphics(g, data, scale, effectiveDpi);
             }
         }

@@ -518,11 +518,11 @@ namespace PrintApp
             if (!_isEditMode || e.Button != MouseButtons.Left) return;
             var pt = new PointF(e.X, e.Y);
 
+            // The second press of a double-click only waits: MouseDoubleClick opens the properties
+            // once the button is up. A dialog opened here takes the release, and Mono then keeps
+            // counting two clicks, so every later click would open the dialog again.
             if (e.Clicks >= 2)
-            {
-                OpenTemplateItemProperties(pt);
                 return;
-            }
 
             // First: check resize handle on already-selected item
             if (_selectedItem != null)

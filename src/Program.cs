@@ -265,13 +265,14 @@ namespace PrintApp
             buttons.Controls.Add(btnNext);
             buttons.Controls.Add(btnDelete);
 
+            // A known name fills account and bank before the leave saves the record.
+            _inputPayerName.Leave += (s, e) => FillInputParty(true);
+            _inputPayeeName.Leave += (s, e) => FillInputParty(false);
             foreach (var input in new[] { _inputInvoiceNumber, _inputPayerName, _inputPayerAccount, _inputPayerBank, _inputPayeeName, _inputPayeeAccount, _inputPayeeBank, _inputAmount, _inputPurpose, _inputTicketNumber, _inputHandlerName, _inputHandlerIdNumber, _inputHandlerPhone, _inputSettlementMark, _inputNotes })
             {
                 input.Leave += (s, e) => SaveInputRecord(false);
             }
             _inputPrintDate.ValueChanged += (s, e) => SaveInputRecord(false);
-            _inputPayerName.Leave += (s, e) => FillInputParty(true);
-            _inputPayeeName.Leave += (s, e) => FillInputParty(false);
             RefreshPurposeAutoComplete();
 
             panel.Controls.Add(table);
