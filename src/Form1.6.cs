@@ -3,9 +3,9 @@
  * outlines, and as printed pages for one spreadsheet row or a batch of rows. The preview path
  * works in template pixel units scaled to fit the panel. The print path converts the template size
  * to hundredths of an inch and picks a matching printer paper size or a custom one. It then draws
- * through PrintPage in points, at 72 / DPI. Before printing, voided grid rows are skipped or
- * refused. After pd.Print returns, MarkRegisteredRowsPrinted stamps the register and copies the
- * saved timestamps back into _registeredRecords so the grid shows them.
+ * through PrintPage in points (72 / DPI; the preview 100 / DPI). Before printing, voided grid
+ * rows are skipped or refused. After pd.Print returns, MarkRegisteredRowsPrinted stamps the
+ * register and copies the saved timestamps back into _registeredRecords so the grid shows them.
  */
 using System;
 using System.Collections.Generic;

@@ -435,6 +435,7 @@ namespace PrintApp
             }
             if (_registeredRecords!.Count == 0) return;
             _currentRowIndex = Math.Min(Math.Max(0, _currentRowIndex + delta), _registeredRecords.Count - 1);
+            SelectRegistryRow(_currentRowIndex);
             LoadRecordToInputs();
             RefreshRegisteredPrintData();
         }

@@ -145,6 +145,7 @@ public class LicenceHomeTests
             var items = Ui.Get<GraphicsList>(form, "_template").Items;
             Assert.Equal(new[] { "3|12.5|40|80|16|宋体|12|Bold|支票日期", "B|30|60.25|120|20|黑体|10.5|Regular|大写金额" },
                 items.Select(i => $"{i.Field}|{i.Left}|{i.Top}|{i.Width}|{i.Height}|{i.Font.OriginalFontName ?? i.Font.Name}|{i.Font.Size}|{i.Font.Style}|{i.Format}"));
+            Directory.Delete(app, true);
         });
     }
 

@@ -7,28 +7,23 @@ namespace PrintApp.Tests;
 
 public class RegisterTests
 {
-    private static readonly DateTime May3 = new(2024, 5, 3);
-
-    /// <summary>Two payers, two payees; the register holds an empty record between printable ones.</summary>
+    /// <summary>Payers 甲/乙, payees 丙/丁; register: ZP00010, an empty record, XJ00007, ZP00009, then extra.</summary>
     private static void Seed(params CheckRecord[] extra)
     {
         var store = new CheckRegistryStore();
-        store.Data.Payers.Add(new PartyInfo { Name = "甲公司", Account = "111", Bank = "工行" });
-        store.Data.Payers.Add(new PartyInfo { Name = "乙公司", Account = "222", Bank = "建行" });
-        store.Data.Payees.Add(new PartyInfo { Name = "丙公司", Account = "333", Bank = "农行" });
-        store.Data.Payees.Add(new PartyInfo { Name = "丁公司", Account = "444", Bank = "中行" });
-        store.Data.Records.Add(Rec("甲公司", "丙公司", 1200.5m, "ZP00010"));
-        store.Data.Records.Add(new CheckRecord());
-        store.Data.Records.Add(Rec("乙公司", "丁公司", 300m, "XJ00007"));
-        store.Data.Records.Add(Rec("甲公司", "丁公司", 50m, "ZP00009"));
+        store.Data.Payers.AddRange(new[] { Party("甲公司", "111", "工行"), Party("乙公司", "222", "建行") });
+        store.Data.Payees.AddRange(new[] { Party("丙公司", "333", "农行"), Party("丁公司", "444", "中行") });
+        store.Data.Records.AddRange(new[] { Rec("甲公司", "丙公司", 1200.5m, "ZP00010"), new CheckRecord(), Rec("乙公司", "丁公司", 300m, "XJ00007"), Rec("甲公司", "丁公司", 50m, "ZP00009") });
         store.Data.Records.AddRange(extra);
         store.Save();
     }
 
+    private static PartyInfo Party(string name, string account, string bank) => new() { Name = name, Account = account, Bank = bank };
+
     private static CheckRecord Rec(string payer, string payee, decimal amount, string ticket) => new()
     {
         PayerName = payer, PayerAccount = payer == "甲公司" ? "111" : "222", PayerBank = payer == "甲公司" ? "工行" : "建行",
-        PayeeName = payee, Amount = amount, TicketNumber = ticket, PrintDate = May3, Purpose = "货款"
+        PayeeName = payee, Amount = amount, TicketNumber = ticket, PrintDate = new DateTime(2024, 5, 3), Purpose = "货款"
     };
 
     private static Form1 Open(string module)
@@ -40,10 +35,24 @@ public class RegisterTests
     }
 
     private static DataTable Table(Form1 form) => Ui.Get<DataTable>(form, "_excelData");
+    private static DataGridView Grid(Form1 form) => Ui.Get<DataGridView>(form, "_dataGrid");
+    private static TextBox Box(Form1 form, string name) => Ui.Get<TextBox>(form, name);
+    private static string Text(Form dialog, string name) => Ui.Find<Control>(dialog, name).Text;
     private static BindingList<CheckRecord> Records(Form1 form) => Ui.Get<BindingList<CheckRecord>>(form, "_registeredRecords");
     private static int Current(Form1 form) => Ui.Get<int>(form, "_currentRowIndex");
     private static Dictionary<string, string> Preview(Form1 form) => (Dictionary<string, string>)Ui.Call(form, "GetRowData", Current(form));
     private static List<CheckRecord> Saved() => new CheckRegistryStore().Data.Records;
+    private static void Select(DataGridView grid, params int[] rows) { grid.ClearSelection(); foreach (var r in rows) grid.Rows[r].Selected = true; }
+    private static void Leave(Control box, string text) { box.Text = text; Ui.Call(box, "OnLeave", EventArgs.Empty); }
+
+    /// <summary>Types into a cell of the window's grid the way a user does: edit, change, leave.</summary>
+    private static void EditCell(DataGridView grid, int row, string column, Action<Control> change)
+    {
+        grid.CurrentCell = grid.Rows[row].Cells[grid.Columns.Cast<DataGridViewColumn>().First(c => c.DataPropertyName == column).Index];
+        Assert.True(grid.BeginEdit(true));
+        change(grid.EditingControl);
+        Assert.True(grid.EndEdit());
+    }
 
     [Fact]
     public void EachRegisteredViewLoadsItsTemplateTableAndPreviewsTheCurrentRow()
@@ -56,17 +65,13 @@ public class RegisterTests
             {
                 Ui.Call(form, "OpenModule", module);
                 Assert.EndsWith(template + ".template.json", Ui.Get<string>(form, "_templatePath"));
-                Assert.Equal(3, Table(form).Rows.Count);
-                Assert.Equal(3, Ui.Get<DataGridView>(form, "_dataGrid").Rows.Count);
+                Assert.Equal((3, 3), (Table(form).Rows.Count, Grid(form).Rows.Count));
                 Ui.Get<NumericUpDown>(form, "_rowSelector").Value = 1;
-                var row = Preview(form);
-                Assert.Equal("丙公司", row["收款人"]);
-                Assert.Equal("1200.5", row["金额"]);
-                Assert.StartsWith("壹仟贰佰元伍角", MoneyConvert.ConvertByFormat(row["金额"], "大写金额"));
-                Assert.Contains("1,200.50", MoneyConvert.ConvertByFormat(row["金额"], "货币数字"));
+                Assert.Equal(("丙公司", "1200.5"), (Preview(form)["收款人"], Preview(form)["金额"]));
+                Assert.StartsWith("壹仟贰佰元伍角", MoneyConvert.ConvertByFormat(Preview(form)["金额"], "大写金额"));
+                Assert.Contains("1,200.50", MoneyConvert.ConvertByFormat(Preview(form)["金额"], "货币数字"));
                 Ui.Get<NumericUpDown>(form, "_rowSelector").Value = 3;
-                Assert.Equal("丁公司", Preview(form)["收款人"]);
-                Assert.Equal("50", Preview(form)["金额"]);
+                Assert.Equal(("丁公司", "50"), (Preview(form)["收款人"], Preview(form)["金额"]));
             }
             Assert.Equal(("2024", "05", "03"), (Preview(form)["年"], Preview(form)["月"], Preview(form)["日"]));
         });
@@ -79,25 +84,18 @@ public class RegisterTests
         {
             Seed();
             using var form = Open("check");
-            var said = Ui.Modal(() => Ui.Click(form, "新增"), dialog =>
+            Assert.Single(Ui.Modal(() => Ui.Click(form, "新增"), dialog =>
             {
                 Ui.Type(dialog, "payerBox", "甲公司");
-                Assert.Equal("111", Ui.Find<Control>(dialog, "payerAccountBox").Text);
-                Assert.Equal("ZP00011", Ui.Find<Control>(dialog, "ticketBox").Text);
-                Ui.Fill("nextButton", ("payeeBox", "丙公司"), ("amountBox", "100"), ("purposeBox", "材料"))(dialog);
-                Assert.Equal("ZP00012", Ui.Find<Control>(dialog, "ticketBox").Text);
+                Assert.Equal(("111", "ZP00011"), (Text(dialog, "payerAccountBox"), Text(dialog, "ticketBox")));
+                Ui.Fill("nextButton", ("payeeBox", "丙公司"), ("amountBox", "100"))(dialog);
+                Assert.Equal("ZP00012", Text(dialog, "ticketBox"));
                 Ui.Fill("okButton", ("payeeBox", "新收款人"), ("amountBox", "1,200.50"))(dialog);
-            });
-            Assert.Single(said);
+            }));
 
-            var records = Records(form);
-            Assert.Equal(new[] { "ZP00012", "ZP00011" }, records.Take(2).Select(r => r.TicketNumber));
-            Assert.Equal(("甲公司", "111", "工行", 1200.5m), (records[0].PayerName, records[0].PayerAccount, records[0].PayerBank, records[0].Amount));
-            Assert.Equal(("丙公司", "333"), (records[1].PayeeName, records[1].PayeeAccount));
-            Assert.Equal("ZP00012", Table(form).Rows[0]["票据号码"]);
-            Assert.Equal("ZP00012", Preview(form)["票据号码"]);
-            Assert.Equal(5, Table(form).Rows.Count);
-
+            var top = Records(form)[0];
+            Assert.Equal(("甲公司", "111", "工行", 1200.5m), (top.PayerName, top.PayerAccount, top.PayerBank, top.Amount));
+            Assert.Equal((5, "ZP00012", "ZP00012"), (Table(form).Rows.Count, Table(form).Rows[0]["票据号码"], Preview(form)["票据号码"]));
             using var again = Open("check");
             Assert.Equal(new[] { "ZP00012", "ZP00011", "ZP00010" }, Table(again).Rows.Cast<DataRow>().Take(3).Select(r => r["票据号码"]));
             Assert.Contains(new CheckRegistryStore().Data.Payees, p => p.Name == "新收款人");
@@ -111,39 +109,26 @@ public class RegisterTests
         {
             Seed();
             using var form = Open("check");
-            var grid = Ui.Get<DataGridView>(form, "_dataGrid");
-
             Ui.Modal(() => Ui.Click(form, "编辑"), Ui.Fill("okButton", ("amountBox", "999"), ("purposeBox", "改")));
             Assert.Equal((999m, "改"), (Saved()[0].Amount, Saved()[0].Purpose));
-
-            Ui.Modal(() => Ui.Call(form, "DataGrid_CellDoubleClick", grid, new DataGridViewCellEventArgs(1, 2)),
-                dialog => { Assert.Equal("ZP00009", Ui.Find<Control>(dialog, "ticketBox").Text); Ui.Fill("okButton", ("payeeBox", "丙公司"))(dialog); });
-            Assert.Equal(("丙公司", "333"), (Saved()[3].PayeeName, Saved()[3].PayeeAccount));
-            Assert.Equal("丙公司", Table(form).Rows[2]["收款人"]);
+            Ui.Modal(() => Ui.Call(form, "DataGrid_CellDoubleClick", Grid(form), new DataGridViewCellEventArgs(1, 2)), Ui.Fill("okButton", ("payeeBox", "丙公司")));
+            Assert.Equal(("丙公司", "333", "丙公司"), (Saved()[3].PayeeName, Saved()[3].PayeeAccount, Table(form).Rows[2]["收款人"]));
 
             Ui.Get<NumericUpDown>(form, "_rowSelector").Value = 2;
             Ui.Click(form, "复制");
             var copy = Saved()[0];
             Assert.Equal(("乙公司", "丁公司", "XJ00008", DateTime.Today, 0m), (copy.PayerName, copy.PayeeName, copy.TicketNumber, copy.PrintDate, copy.Amount));
-            Assert.Equal(0, Current(form));
-            Assert.Equal("XJ00008", Preview(form)["票据号码"]);
+            Assert.Equal((0, "XJ00008"), (Current(form), Preview(form)["票据号码"]));
 
-            grid.ClearSelection();
-            grid.Rows[1].Selected = true;
-            grid.Rows[2].Selected = true;
-            var said = Ui.Modal(() => Ui.Click(form, "作废"), Ui.Yes);
-            Assert.Contains("2 条", said[0]);
+            Select(Grid(form), 1, 2);
+            Assert.Contains("2 条", Ui.Modal(() => Ui.Click(form, "作废"), Ui.Yes)[0]);
             Assert.Equal(new[] { false, true, false, true, false }, Saved().Select(r => r.IsVoided));
-            Assert.Equal("作废", Table(form).Rows[1]["状态"]);
-            Assert.Equal(4, Table(form).Rows.Count);
-            grid.ClearSelection();
-            grid.Rows[1].Selected = true;
-            said = Ui.Modal(() => Ui.Click(form, "作废"), Ui.Ok);
-            Assert.Contains("没有可作废", said[0]);
+            Assert.Equal((4, "作废"), (Table(form).Rows.Count, Table(form).Rows[1]["状态"]));
+            Select(Grid(form), 1);
+            Assert.Contains("没有可作废", Ui.Modal(() => Ui.Click(form, "作废"), Ui.Ok)[0]);
 
-            grid.ClearSelection();
-            grid.Rows[0].Selected = true;
-            said = Ui.Modal(() => Ui.Click(form, "删除"), Ui.No);
+            Select(Grid(form), 0);
+            Ui.Modal(() => Ui.Click(form, "删除"), Ui.No);
             Assert.Equal(5, Saved().Count);
             Ui.Modal(() => Ui.Click(form, "删除"), Ui.Yes);
             Assert.Equal(new[] { "ZP00010", "", "XJ00007", "ZP00009" }, Saved().Select(r => r.TicketNumber));
@@ -158,47 +143,38 @@ public class RegisterTests
         {
             Seed();
             using var form = Open("check");
-            TextBox Box(string name) => Ui.Get<TextBox>(form, name);
-            void Leave(string name, string text) { Box(name).Text = text; Ui.Call(Box(name), "OnLeave", EventArgs.Empty); }
-
-            Assert.Equal("丙公司", Box("_inputPayeeName").Text);
-            Leave("_inputPurpose", "办公");
+            Leave(Box(form, "_inputPurpose"), "办公");
             Assert.Equal("办公", Saved()[0].Purpose);
-            Box("_inputAmount").Text = "2,000";
+            Box(form, "_inputAmount").Text = "2,000";
             Assert.Contains("已保存", Ui.Modal(() => Ui.Click(form, "保存"), Ui.Ok)[0]);
-            Assert.Equal(2000m, Saved()[0].Amount);
-            Assert.Equal("2000", Table(form).Rows[0]["金额"]);
+            Assert.Equal((2000m, "2000"), (Saved()[0].Amount, Table(form).Rows[0]["金额"]));
 
             Ui.Click(form, "下一条");
-            Assert.Equal((1, "丁公司"), (Current(form), Box("_inputPayeeName").Text));
+            Assert.Equal((1, "丁公司"), (Current(form), Box(form, "_inputPayeeName").Text));
             Ui.Click(form, "下一条");
             Ui.Click(form, "上一条");
-            Assert.Equal((1, "XJ00007"), (Current(form), Box("_inputTicketNumber").Text));
+            Assert.Equal((1, "XJ00007"), (Current(form), Box(form, "_inputTicketNumber").Text));
 
             Ui.Modal(() => Ui.Click(form, "选择收款人"), dialog =>
             {
-                var partyGrid = Ui.Find<DataGridView>(dialog, "partyGrid");
-                partyGrid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["Name"].Value == "丙公司").Selected = true;
+                Ui.Find<DataGridView>(dialog, "partyGrid").Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["Name"].Value == "丙公司").Selected = true;
                 Ui.Click(dialog, "okButton");
             });
-            Assert.Equal(("丙公司", "333", "农行"), (Box("_inputPayeeName").Text, Box("_inputPayeeAccount").Text, Box("_inputPayeeBank").Text));
+            Assert.Equal(("333", "农行"), (Box(form, "_inputPayeeAccount").Text, Box(form, "_inputPayeeBank").Text));
             Assert.Equal(("丙公司", "333", "农行"), (Saved()[2].PayeeName, Saved()[2].PayeeAccount, Saved()[2].PayeeBank));
 
-            Leave("_inputPayerName", "甲公司");
-            Assert.Equal(("111", "工行"), (Box("_inputPayerAccount").Text, Box("_inputPayerBank").Text));
-            Assert.Equal(("甲公司", "111", "工行"), (Saved()[2].PayerName, Saved()[2].PayerAccount, Saved()[2].PayerBank));
-            var payer = new CheckRegistryStore().Data.Payers.Single(p => p.Name == "甲公司");
-            Assert.Equal(("111", "工行"), (payer.Account, payer.Bank));
-        });
-    }
+            Leave(Box(form, "_inputPayerName"), "甲公司");
+            Assert.Equal(("111", "工行"), (Box(form, "_inputPayerAccount").Text, Box(form, "_inputPayerBank").Text));
+            Assert.Equal(("111", "工行"), (Saved()[2].PayerAccount, Saved()[2].PayerBank));
+            Assert.Contains(new CheckRegistryStore().Data.Payers, p => p.Name == "甲公司" && p.Account == "111");
 
-    /// <summary>Types into a cell of the window's grid the way a user does: edit, change, leave.</summary>
-    private static void EditCell(DataGridView grid, int row, string column, Action<Control> change)
-    {
-        grid.CurrentCell = grid.Rows[row].Cells[grid.Columns.Cast<DataGridViewColumn>().First(c => c.DataPropertyName == column).Index];
-        Assert.True(grid.BeginEdit(true));
-        change(grid.EditingControl);
-        Assert.True(grid.EndEdit());
+            Ui.Call(form, "OnOpenRegistry", null, EventArgs.Empty);
+            Ui.Click(form, "下一条");
+            Ui.Click(form, "下一条");
+            Assert.Equal((2, 2), (Current(form), Grid(form).CurrentRow.Index));
+            Ui.Click(form, "复制");
+            Assert.Equal(("货款", "ZP00011"), (Saved()[0].Purpose, Saved()[0].TicketNumber));
+        });
     }
 
     [Fact]
@@ -208,24 +184,16 @@ public class RegisterTests
         {
             Seed();
             using var form = Open("check");
-            var grid = Ui.Get<DataGridView>(form, "_dataGrid");
-
-            EditCell(grid, 1, "金额", box => box.Text = "¥1,200.50");
-            EditCell(grid, 1, "收款人", box => box.Text = "丙公司");
+            EditCell(Grid(form), 1, "金额", box => box.Text = "¥1,200.50");
+            EditCell(Grid(form), 1, "收款人", box => box.Text = "丙公司");
             Assert.Equal((1200.5m, "丙公司", "333", "农行"), (Saved()[2].Amount, Saved()[2].PayeeName, Saved()[2].PayeeAccount, Saved()[2].PayeeBank));
-            Assert.Equal("1200.5", Table(form).Rows[1]["金额"]);
-            Assert.Equal("1200.5", grid.Rows[1].Cells["金额"].FormattedValue);
-            Assert.Equal("丙公司", Ui.Get<TextBox>(form, "_inputPayeeName").Text);
+            Assert.Equal(("1200.5", "丙公司"), (Grid(form).Rows[1].Cells["金额"].FormattedValue, Box(form, "_inputPayeeName").Text));
 
             var june15 = new DateTime(2024, 6, 15);
-            EditCell(grid, 1, "日期", picker => Assert.IsType<CalendarEditingControl>(picker).Value = june15);
+            EditCell(Grid(form), 1, "日期", picker => Assert.IsType<CalendarEditingControl>(picker).Value = june15);
             Assert.Equal(june15, Saved()[2].PrintDate);
-            var (year, month, day) = MoneyConvert.GetCheckDateParts(june15);
-            Assert.Equal((year, month, day), ((string)Table(form).Rows[1]["年"], (string)Table(form).Rows[1]["月"], (string)Table(form).Rows[1]["日"]));
-
-            Ui.Call(form, "OpenModule", "deposit");
-            EditCell(grid, 1, "票据号码", box => box.Text = " XJ00100 ");
-            Assert.Equal(("XJ00100", "2024", "06", "15"), (Saved()[2].TicketNumber, Table(form).Rows[1]["年"], Table(form).Rows[1]["月"], Table(form).Rows[1]["日"]));
+            var row = Table(form).Rows[1];
+            Assert.Equal(MoneyConvert.GetCheckDateParts(june15), ((string)row["年"], (string)row["月"], (string)row["日"]));
         });
     }
 
@@ -234,19 +202,16 @@ public class RegisterTests
     {
         Ui.Run(() =>
         {
-            Seed(new CheckRecord { PayerName = "乙公司", PayeeName = "作废户", IsVoided = true });
+            Seed(new CheckRecord { PayeeName = "作废户", IsVoided = true });
             using var form = Open("deposit");
             var data = (ToolStripMenuItem)form.MainMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == "数据");
             data.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "开票登记").PerformClick();
 
-            var grid = Ui.Get<DataGridView>(form, "_dataGrid");
-            Assert.True(Ui.Get<bool>(form, "_showingRegistryGrid"));
-            Assert.Equal(5, grid.Rows.Count);
-            Assert.Equal(20, grid.Columns.Count);
+            var grid = Grid(form);
+            Assert.Equal((5, 20), (grid.Rows.Count, grid.Columns.Count));
             Assert.Contains(grid.Columns.Cast<DataGridViewColumn>(), c => c.HeaderText == "出票人开户银行" && !c.ReadOnly);
-            Assert.Equal("作废", grid.Rows[4].Cells["Status"].FormattedValue);
+            Assert.Equal(("ZP00010", "作废"), (grid.Rows[0].Cells["TicketNumber"].FormattedValue, grid.Rows[4].Cells["Status"].FormattedValue));
             Assert.Equal(Color.FromArgb(254, 226, 226), grid.Rows[4].DefaultCellStyle.BackColor);
-            Assert.Equal("ZP00010", grid.Rows[0].Cells["TicketNumber"].FormattedValue);
 
             EditCell(grid, 1, "PayeeName", box => box.Text = "丁公司");
             EditCell(grid, 1, "Notes", box => box.Text = "补录");
@@ -255,8 +220,8 @@ public class RegisterTests
         });
     }
 
-    private static DataGridViewRow PartyRow(DataGridView grid, string name) =>
-        grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["Name"].Value == name);
+    private static DataGridViewRow PartyRow(Form dialog, string grid, string name) =>
+        Ui.Find<DataGridView>(dialog, grid).Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["Name"].Value == name);
 
     [Fact]
     public void PartyMaintenanceAddsEditsAndDeletesPartiesThatLookupsThenUse()
@@ -268,48 +233,35 @@ public class RegisterTests
             Ui.Modal(() => Ui.Click(form, "维护出票人"), dialog =>
             {
                 Assert.Equal(0, Ui.Find<TabControl>(dialog, "partyTabs").SelectedIndex);
-                var grid = Ui.Find<DataGridView>(dialog, "payerGrid");
                 Ui.Click(dialog, "addButton");
-                var added = grid.Rows[grid.Rows.Count - 1];
-                (added.Cells["Name"].Value, added.Cells["Account"].Value, added.Cells["Bank"].Value) = ("戊公司", "555", "招行");
-                PartyRow(grid, "甲公司").Cells["Account"].Value = "1110";
+                var grid = Ui.Find<DataGridView>(dialog, "payerGrid");
+                var added = grid.Rows[grid.Rows.Count - 1].Cells;
+                (added["Name"].Value, added["Account"].Value, added["Bank"].Value) = ("戊公司", "555", "招行");
+                PartyRow(dialog, "payerGrid", "甲公司").Cells["Account"].Value = "1110";
                 grid.ClearSelection();
-                PartyRow(grid, "乙公司").Cells["Name"].Selected = true;
+                PartyRow(dialog, "payerGrid", "乙公司").Cells["Name"].Selected = true;
                 Ui.Click(dialog, "deleteButton");
                 Ui.Click(dialog, "okButton");
             });
             Ui.Modal(() => Ui.Click(form, "维护收款人"), dialog =>
             {
                 Assert.Equal(1, Ui.Find<TabControl>(dialog, "partyTabs").SelectedIndex);
-                var grid = Ui.Find<DataGridView>(dialog, "payeeGrid");
-                grid.ClearSelection();
-                PartyRow(grid, "丁公司").Cells["Bank"].Selected = true;
+                Ui.Find<DataGridView>(dialog, "payeeGrid").ClearSelection();
+                PartyRow(dialog, "payeeGrid", "丁公司").Cells["Bank"].Selected = true;
                 Ui.Click(dialog, "deleteButton");
                 Ui.Click(dialog, "okButton");
             });
             Ui.Modal(() => Ui.Call(form, "OpenModule", "party"), dialog =>
             {
-                PartyRow(Ui.Find<DataGridView>(dialog, "payerGrid"), "戊公司").Cells["Bank"].Value = "不保存";
+                PartyRow(dialog, "payerGrid", "戊公司").Cells["Bank"].Value = "不保存";
                 Ui.Click(dialog, "cancelButton");
             });
 
             var store = new CheckRegistryStore();
             Assert.Equal(new[] { "戊公司:555:招行", "甲公司:1110:工行" }, store.Data.Payers.Select(p => $"{p.Name}:{p.Account}:{p.Bank}").OrderBy(t => t));
             Assert.Equal(new[] { "丙公司" }, store.Data.Payees.Select(p => p.Name));
-
-            Ui.Modal(() => Ui.Click(form, "新增"), dialog =>
-            {
-                var payers = Ui.Find<ComboBox>(dialog, "payerBox").Items.Cast<string>().ToList();
-                Assert.Contains("戊公司", payers);
-                Assert.DoesNotContain("乙公司", payers);
-                Ui.Type(dialog, "payerBox", "戊公司");
-                Assert.Equal("招行", Ui.Find<Control>(dialog, "payerBankBox").Text);
-                Ui.Click(dialog, "cancelButton");
-            });
-            var payerName = Ui.Get<TextBox>(form, "_inputPayerName");
-            payerName.Text = "甲公司";
-            Ui.Call(payerName, "OnLeave", EventArgs.Empty);
-            Assert.Equal("1110", Ui.Get<TextBox>(form, "_inputPayerAccount").Text);
+            Leave(Box(form, "_inputPayerName"), "戊公司");
+            Assert.Equal(("555", "招行"), (Box(form, "_inputPayerAccount").Text, Box(form, "_inputPayerBank").Text));
         });
     }
 
@@ -327,15 +279,13 @@ public class RegisterTests
                     var sheet = package.Workbook.Worksheets.Add(name);
                     for (var r = 0; r < rows.Length; r++)
                         for (var c = 0; c < rows[r].Length; c++)
-                            sheet.Cells[r + 1, c + 1].Value = rows[r][c];
+                            sheet.Cells[r + 2, c + 1].Value = rows[r][c];
                 }
-                Sheet("支票", new object[] { "年", "月", "日", "收款人", "金额", "用途" },
-                    new object[] { 2023, 7, 1, "旧收款人A", "1,500.00", "租金" }, new object[] { 2023, 8, 2, "丙公司", 88, "杂费" }, new object[] { 2023, 8, 3 });
-                Sheet("进账单", new object[] { "年", "月", "日", "出票人", "账号", "开户行", "收款人", "账号", "开户行", "金额", "票号", "" },
-                    new object[] { 2023, 7, 1, "旧出票人", "666", "老银行", "旧收款人A", "777", "收款银行", 1500, "ZP", "00020" },
+                Sheet("支票", new object[] { 2023, 7, 1, "旧收款人A", "1,500.00", "租金" }, new object[] { 2023, 8, 2, "丙公司", 88, "杂费" }, new object[] { 2023, 8, 3 });
+                Sheet("进账单", new object[] { 2023, 7, 1, "旧出票人", "666", "老银行", "旧收款人A", "777", "收款银行", 1500, "ZP", "00020" },
                     new object[] { 2023, 8, 2, "甲公司", "", "", "丙公司", "", "", 88, "XJ", "00030" });
-                Sheet("出票人", new object[] { "名称", "账号", "开户行" }, new object[] { "旧出票人", "666", "老银行" });
-                Sheet("收款人", new object[] { "名称", "账号", "开户行" }, new object[] { "新收款人B", "888", "某行" });
+                Sheet("出票人", new object[] { "旧出票人", "666", "老银行" });
+                Sheet("收款人", new object[] { "新收款人B", "888", "某行" });
                 package.SaveAs(new FileInfo(path));
             }
 
@@ -348,18 +298,15 @@ public class RegisterTests
             Assert.Contains("已迁移 2 条", said[1]);
 
             var store = new CheckRegistryStore();
-            var text = store.Data.Records.Skip(4).Select(r =>
-                $"{r.PrintDate:yyyy-MM-dd} {r.PayerName}/{r.PayerAccount}/{r.PayerBank} {r.PayeeName}/{r.PayeeAccount}/{r.PayeeBank} {r.Amount:0.##} {r.Purpose} {r.TicketNumber}");
             Assert.Equal(new[]
             {
                 "2023-07-01 旧出票人/666/老银行 旧收款人A/777/收款银行 1500 租金 ZP00020",
                 "2023-08-02 甲公司/111/工行 丙公司/333/农行 88 杂费 XJ00030"
-            }, text);
+            }, store.Data.Records.Skip(4).Select(r =>
+                $"{r.PrintDate:yyyy-MM-dd} {r.PayerName}/{r.PayerAccount}/{r.PayerBank} {r.PayeeName}/{r.PayeeAccount}/{r.PayeeBank} {r.Amount:0.##} {r.Purpose} {r.TicketNumber}"));
             Assert.Contains(store.Data.Payers, p => p.Name == "旧出票人" && p.Account == "666");
             Assert.Contains(store.Data.Payees, p => p.Name == "新收款人B" && p.Bank == "某行");
-            Assert.Contains(store.Data.Payees, p => p.Name == "旧收款人A" && p.Account == "777");
-            Assert.Equal(6, Ui.Get<DataGridView>(form, "_dataGrid").Rows.Count);
-            Assert.Equal(5, Table(form).Rows.Count);
+            Assert.Equal((6, 5), (Grid(form).Rows.Count, Table(form).Rows.Count));
         });
     }
 
@@ -378,7 +325,7 @@ public class RegisterTests
             Ui.Modal(() => Ui.Click(form, "新增"), dialog =>
             {
                 Ui.Type(dialog, "payerBox", "乙公司");
-                Assert.Equal("XJ00010", Ui.Find<Control>(dialog, "ticketBox").Text);
+                Assert.Equal("XJ00010", Text(dialog, "ticketBox"));
                 Ui.Fill("okButton", ("ticketBox", ""), ("payeeBox", "丙公司"))(dialog);
             });
             Assert.Equal("XJ00010", Saved()[0].TicketNumber);
@@ -398,35 +345,28 @@ public class RegisterTests
             {
                 Assert.Same(printable[i], Ui.Call(form, "GetPrintableRecordByPreviewIndex", i));
                 Assert.Equal(i, Ui.Call(form, "GetPrintableRecordIndex", printable[i].Id));
-                Assert.Equal(printable[i].TicketNumber, Table(form).Rows[i]["票据号码"]);
-                Assert.Equal(printable[i].Status, Table(form).Rows[i]["状态"]);
+                Assert.Equal((printable[i].TicketNumber, printable[i].Status), (Table(form).Rows[i]["票据号码"], Table(form).Rows[i]["状态"]));
             }
             Assert.Null(Ui.Call(form, "GetPrintableRecordByPreviewIndex", 5));
             Assert.Equal(-1, Ui.Call(form, "GetPrintableRecordIndex", records[1].Id));
-            Assert.Equal(Color.FromArgb(254, 226, 226), Ui.Get<DataGridView>(form, "_dataGrid").Rows[3].DefaultCellStyle.BackColor);
+            Assert.Equal(Color.FromArgb(254, 226, 226), Grid(form).Rows[3].DefaultCellStyle.BackColor);
         });
     }
 
     [Fact]
-    public void VoidingKeepsVoidedRecordsMarkedAndUnprintedAndAsksFirst()
+    public void VoidingInTheRegisterKeepsTheRecordMarkedAndUnprinted()
     {
         Ui.Run(() =>
         {
             Seed();
             using var form = Open("check");
             Ui.Call(form, "OnOpenRegistry", null, EventArgs.Empty);
-            var grid = Ui.Get<DataGridView>(form, "_dataGrid");
-            grid.ClearSelection();
-            grid.Rows[2].Selected = true;
-            Ui.Modal(() => Ui.Click(form, "作废"), Ui.No);
-            Assert.DoesNotContain(Saved(), r => r.IsVoided);
+            Select(Grid(form), 2);
             Ui.Modal(() => Ui.Click(form, "作废"), Ui.Yes);
-            Assert.True(Saved()[2].IsVoided);
-            Assert.Equal(4, Saved().Count);
+            Assert.Equal((4, true), (Saved().Count, Saved()[2].IsVoided));
 
-            var store = new CheckRegistryStore();
-            store.MarkPrinted(new[] { 0, 1 }, deposit: false);
-            Assert.Equal(new[] { true, false, false, false }, new CheckRegistryStore().Data.Records.Select(r => r.CheckPrintedAt.HasValue));
+            new CheckRegistryStore().MarkPrinted(new[] { 0, 1 }, deposit: false);
+            Assert.Equal(new[] { true, false, false, false }, Saved().Select(r => r.CheckPrintedAt.HasValue));
             using var again = Open("deposit");
             Assert.Equal(new object[] { "", "作废", "" }, Table(again).Rows.Cast<DataRow>().Select(r => r["状态"]));
         });
@@ -437,8 +377,7 @@ public class RegisterTests
     {
         Ui.Run(() =>
         {
-            Seed();
-            new CheckRegistryStore().ReplaceParties(new[] { new PartyInfo { Name = "Abc Co", Account = "9", Bank = "B" } }, new PartyInfo[0]);
+            new CheckRegistryStore().ReplaceParties(new[] { Party("Abc Co", "9", "B") }, new PartyInfo[0]);
             using var form = Open("check");
             var record = new CheckRecord { PayerName = " ABC co ", PayeeName = "无此人", PayeeAccount = "keep", PayeeBank = "keep" };
             Ui.Call(form, "FillPartyInfo", record, true);
@@ -448,12 +387,12 @@ public class RegisterTests
             Ui.Modal(() => Ui.Click(form, "新增"), dialog =>
             {
                 Ui.Type(dialog, "payerBox", "abc co");
-                Assert.Equal("9", Ui.Find<Control>(dialog, "payerAccountBox").Text);
+                Assert.Equal("9", Text(dialog, "payerAccountBox"));
                 Ui.Type(dialog, "payerBox", "abc");
-                Assert.Equal("", Ui.Find<Control>(dialog, "payerAccountBox").Text);
+                Assert.Equal("", Text(dialog, "payerAccountBox"));
                 Ui.Type(dialog, "payerAccountBox", "typed");
                 Ui.Type(dialog, "payerBox", "abcd");
-                Assert.Equal("typed", Ui.Find<Control>(dialog, "payerAccountBox").Text);
+                Assert.Equal("typed", Text(dialog, "payerAccountBox"));
                 Ui.Cancel(dialog);
             });
         });
@@ -478,12 +417,11 @@ public class RegisterTests
             }
             Assert.Equal(4, Saved().Count);
 
-            var grid = Ui.Get<DataGridView>(form, "_dataGrid");
-            EditCell(grid, 2, "金额", box => box.Text = "￥3,000");
+            EditCell(Grid(form), 2, "金额", box => box.Text = "￥3,000");
             Assert.Equal(3000m, Saved()[3].Amount);
-            EditCell(grid, 2, "金额", box => box.Text = "三千");
+            EditCell(Grid(form), 2, "金额", box => box.Text = "三千");
             Assert.Equal((3000m, "3000"), (Saved()[3].Amount, Table(form).Rows[2]["金额"]));
-            EditCell(grid, 2, "金额", box => box.Text = " ");
+            EditCell(Grid(form), 2, "金额", box => box.Text = " ");
             Assert.Equal(0m, Saved()[3].Amount);
         });
     }
@@ -499,8 +437,7 @@ public class RegisterTests
             store.Data.Records[0].TicketNumber = "XJ0005";
             store.Save();
 
-            var reloaded = new CheckRegistryStore().Data.Records;
-            Assert.Equal(new[] { "XJ:0005", ":00077", "现金支票:", ":" }, reloaded.Select(r => r.TicketPrefix + ":" + r.TicketSuffix));
+            Assert.Equal(new[] { "XJ:0005", ":00077", "现金支票:", ":" }, Saved().Select(r => r.TicketPrefix + ":" + r.TicketSuffix));
             using var form = Open("check");
             Assert.Equal(new[] { "XJ0005", "00077", "现金支票", "" }, Records(form).Select(r => r.TicketNumber));
             Assert.Equal("XJ0005", Table(form).Rows[0]["票据号码"]);

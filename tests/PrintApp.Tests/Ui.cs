@@ -24,23 +24,45 @@ internal static class Ui
         thread.Start();
     }
 
-    /// <summary>Runs a test body on the UI thread with a fresh, empty data folder.</summary>
+    /// <summary>
+    /// Runs a test body on the UI thread with a fresh, empty data folder. A window left open for
+    /// 30 seconds is cancelled and fails the test, as does an exception in a handler.
+    /// </summary>
     public static void Run(Action body)
     {
         Exception error = null;
         using var done = new ManualResetEventSlim();
         Work.Add(() =>
         {
+            var opened = new Dictionary<Form, DateTime>();
+            var watchdog = new System.Windows.Forms.Timer { Interval = 1000 };
+            watchdog.Tick += (s, e) =>
+            {
+                foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible).ToList())
+                {
+                    if (!opened.ContainsKey(form)) opened[form] = DateTime.UtcNow;
+                    else if (DateTime.UtcNow - opened[form] > TimeSpan.FromSeconds(30))
+                    {
+                        error ??= new TimeoutException("window left open: " + Describe(form));
+                        form.DialogResult = DialogResult.Cancel;
+                    }
+                }
+            };
+            ThreadExceptionEventHandler onError = (s, e) => error ??= e.Exception;
+            Application.ThreadException += onError;
             try
             {
                 var dataHome = Path.Combine(Path.GetTempPath(), "printapp-tests", Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(dataHome);
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dataHome);
+                watchdog.Start();
                 body();
             }
-            catch (Exception ex) { error = ex; }
+            catch (Exception ex) { error ??= ex; }
             finally
             {
+                watchdog.Dispose();
+                Application.ThreadException -= onError;
                 foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
                 done.Set();
             }
