@@ -47,11 +47,9 @@ namespace PrintApp
 
             Controls.Add(_calendar);
 
-            var cancel = CreateDialogButton("取消", 76);
-            cancel.Name = "cancelButton";
+            var cancel = DialogControls.CreateDialogButton("取消", 76, "cancelButton");
             cancel.DialogResult = DialogResult.Cancel;
-            var ok = CreateDialogButton("确定", 76);
-            ok.Name = "okButton";
+            var ok = DialogControls.CreateDialogButton("确定", 76, "okButton");
             ok.Click += (_, _) => Accept();
 
             var width = Math.Max(_calendar.Width, ok.Width + cancel.Width + 8) + 24;
@@ -82,27 +80,5 @@ namespace PrintApp
             return date;
         }
 
-        private static Button CreateDialogButton(string text, int width)
-        {
-            var font = new Font("微软雅黑", 9.5F);
-            var textSize = TextRenderer.MeasureText(text, font);
-            var buttonWidth = Math.Max(width, textSize.Width + 40);
-            var button = new Button
-            {
-                Text = text,
-                Width = buttonWidth,
-                Height = 34,
-                FlatStyle = FlatStyle.Flat,
-                BackColor = Color.FromArgb(248, 250, 252),
-                ForeColor = Color.FromArgb(51, 65, 85),
-                Font = font,
-                Cursor = Cursors.Hand
-            };
-            button.FlatAppearance.BorderColor = Color.FromArgb(203, 213, 225);
-            button.FlatAppearance.BorderSize = 1;
-            button.FlatAppearance.MouseOverBackColor = Color.FromArgb(226, 232, 240);
-            button.FlatAppearance.MouseDownBackColor = Color.FromArgb(203, 213, 225);
-            return button;
-        }
     }
 }

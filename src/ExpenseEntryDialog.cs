@@ -139,11 +139,9 @@ namespace PrintApp
                 FlowDirection = FlowDirection.RightToLeft,
                 Padding = new Padding(18, 14, 18, 12)
             };
-            var cancel = CreateDialogButton("取消", 90);
-            cancel.Name = "cancelButton";
+            var cancel = DialogControls.CreateDialogButton("取消", 90, "cancelButton");
             cancel.DialogResult = DialogResult.Cancel;
-            var ok = CreateDialogButton("确定", 90);
-            ok.Name = "okButton";
+            var ok = DialogControls.CreateDialogButton("确定", 90, "okButton");
             ok.Click += (_, _) => Confirm();
             footer.Controls.Add(cancel);
             footer.Controls.Add(ok);
@@ -276,30 +274,6 @@ namespace PrintApp
             Margin = new Padding(0, 0, 12, 0)
         };
 
-        private static Button CreateDialogButton(string text, int width)
-        {
-            var font = new Font("微软雅黑", 9.5F);
-            var textSize = TextRenderer.MeasureText(text, font);
-            var buttonWidth = Math.Max(width, textSize.Width + 52);
-            var button = new Button
-            {
-                Text = text,
-                Width = buttonWidth,
-                Height = 42,
-                MinimumSize = new Size(buttonWidth, 42),
-                Margin = new Padding(8, 0, 0, 0),
-                FlatStyle = FlatStyle.Flat,
-                BackColor = Color.FromArgb(248, 250, 252),
-                ForeColor = Color.FromArgb(51, 65, 85),
-                Font = font,
-                Cursor = Cursors.Hand
-            };
-            button.FlatAppearance.BorderColor = Color.FromArgb(203, 213, 225);
-            button.FlatAppearance.BorderSize = 1;
-            button.FlatAppearance.MouseOverBackColor = Color.FromArgb(226, 232, 240);
-            button.FlatAppearance.MouseDownBackColor = Color.FromArgb(203, 213, 225);
-            return button;
-        }
 
         private static void AddRow(TableLayoutPanel panel, int row, int column, string label, Control input)
         {

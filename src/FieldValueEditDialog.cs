@@ -93,19 +93,16 @@ namespace PrintApp
                 FlowDirection = FlowDirection.RightToLeft,
                 Padding = new Padding(18, 14, 18, 12)
             };
-            var cancel = CreateDialogButton("取消", 88);
-            cancel.Name = "cancelButton";
+            var cancel = DialogControls.CreateDialogButton("取消", 88, "cancelButton");
             cancel.DialogResult = DialogResult.Cancel;
-            var clear = CreateDialogButton("清除覆盖", 88);
-            clear.Name = "clearButton";
+            var clear = DialogControls.CreateDialogButton("清除覆盖", 88, "clearButton");
             clear.Click += (_, _) =>
             {
                 ClearOverride = true;
                 DialogResult = DialogResult.OK;
                 Close();
             };
-            var ok = CreateDialogButton("确定", 88);
-            ok.Name = "okButton";
+            var ok = DialogControls.CreateDialogButton("确定", 88, "okButton");
             ok.Click += (_, _) =>
             {
                 NewValue = _valueText.Text;
@@ -138,29 +135,5 @@ namespace PrintApp
             ForeColor = Color.FromArgb(71, 85, 105)
         };
 
-        private static Button CreateDialogButton(string text, int width)
-        {
-            var font = new Font("微软雅黑", 9.5F);
-            var textSize = TextRenderer.MeasureText(text, font);
-            var buttonWidth = Math.Max(width, textSize.Width + 52);
-            var button = new Button
-            {
-                Text = text,
-                Width = buttonWidth,
-                Height = 42,
-                MinimumSize = new Size(buttonWidth, 42),
-                Margin = new Padding(8, 0, 0, 0),
-                FlatStyle = FlatStyle.Flat,
-                BackColor = Color.FromArgb(248, 250, 252),
-                ForeColor = Color.FromArgb(51, 65, 85),
-                Font = font,
-                Cursor = Cursors.Hand
-            };
-            button.FlatAppearance.BorderColor = Color.FromArgb(203, 213, 225);
-            button.FlatAppearance.BorderSize = 1;
-            button.FlatAppearance.MouseOverBackColor = Color.FromArgb(226, 232, 240);
-            button.FlatAppearance.MouseDownBackColor = Color.FromArgb(203, 213, 225);
-            return button;
-        }
     }
 }
