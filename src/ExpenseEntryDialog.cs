@@ -81,8 +81,8 @@ namespace PrintApp
             header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             header.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
             header.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
-            AddRow(header, 0, 0, "报账单位", _unitNameText);
-            AddRow(header, 1, 0, "未付款金额", _unpaidText);
+            DialogControls.AddRow(header, 0, "报账单位", _unitNameText);
+            DialogControls.AddRow(header, 1, "未付款金额", _unpaidText);
 
             var sectionLabel = new Label
             {
@@ -117,7 +117,7 @@ namespace PrintApp
                 box.TextAlign = HorizontalAlignment.Right;
                 box.TextChanged += (_, _) => UpdateTotal();
                 _subjectBoxes.Add(new KeyValuePair<string, TextBox>(subjects[i], box));
-                AddRow(grid, i / 2, (i % 2) * 2, subjects[i], box);
+                DialogControls.AddRow(grid, i / 2, subjects[i], box, (i % 2) * 2);
             }
 
             var subjectPanel = new Panel
@@ -274,20 +274,6 @@ namespace PrintApp
             Margin = new Padding(0, 0, 12, 0)
         };
 
-
-        private static void AddRow(TableLayoutPanel panel, int row, int column, string label, Control input)
-        {
-            panel.Controls.Add(new Label
-            {
-                Text = label,
-                Dock = DockStyle.Fill,
-                AutoSize = false,
-                TextAlign = ContentAlignment.MiddleLeft,
-                Padding = new Padding(0, 0, 8, 0),
-                ForeColor = Color.FromArgb(71, 85, 105)
-            }, column, row);
-            panel.Controls.Add(input, column + 1, row);
-        }
     }
 
     /// <summary>
