@@ -138,7 +138,7 @@ namespace PrintApp
             try
             {
                 _dataGrid.AutoGenerateColumns = true;
-                _dataGrid.Columns.Clear();
+                ClearGridColumns();
                 _dataGrid.DataSource = _excelData;
                 ConfigureGeneratedGridEditability(view);
                 _currentRowIndex = currentRowIndex;
@@ -150,6 +150,26 @@ namespace PrintApp
                 _dataGrid.ResumeLayout();
             }
             _dataGroup.Text = "生成数据表：" + GetRegisteredViewName(view);
+        }
+
+        /// <summary>
+        /// Mono keeps an in-cell edit and the old columns' sideways scroll across Columns.Clear and
+        /// then fails on them, so the edit is dropped and the row scrolled back to its start first.
+        /// Mono scrolls fully back only when the current cell moves to the column at display index 0,
+        /// which is shown for that (the columns are cleared next).
+        /// </summary>
+        private void ClearGridColumns()
+        {
+            _dataGrid.CancelEdit();
+            var row = _dataGrid.CurrentRow;
+            var firstColumn = _dataGrid.Columns.Cast<DataGridViewColumn>().OrderBy(c => c.DisplayIndex).FirstOrDefault();
+            if (row != null && firstColumn != null)
+            {
+                firstColumn.Visible = true;
+                _dataGrid.CurrentCell = null;
+                _dataGrid.CurrentCell = row.Cells[firstColumn.Index];
+            }
+            _dataGrid.Columns.Clear();
         }
 
         private void ConfigureGeneratedGridEditability(RegisteredPrintView view)
@@ -531,7 +551,7 @@ namespace PrintApp
             try
             {
             _dataGrid.AutoGenerateColumns = false;
-            _dataGrid.Columns.Clear();
+            ClearGridColumns();
 
             AddRegistryColumn("Status", "状态", 72, readOnly: true);
             AddRegistryColumn("InvoiceNumber", "发票号", 100);

@@ -282,7 +282,7 @@ namespace PrintApp
             // registry columns before auto-generation takes over.
             _showingRegistryGrid = false;
             _dataGrid.AutoGenerateColumns = true;
-            _dataGrid.Columns.Clear();
+            ClearGridColumns();
             _dataGrid.ReadOnly = true;
             _dataGroup.Text = "Excel 数据";
         }

@@ -126,7 +126,8 @@ namespace PrintApp
             _angleBox.Value = Clamp(_item.Angle, _angleBox);
             _alignBox.SelectedIndex = Math.Min(Math.Max(_item.Alignment, 0), 2);
             _valignBox.SelectedIndex = Math.Min(Math.Max(_item.VerticalAlignment, 0), 2);
-            _fontNameBox.Text = _item.Font?.Name ?? "宋体";
+            // Under Mono Font.Name is the machine's substitute; the template's own font is OriginalFontName.
+            _fontNameBox.Text = string.IsNullOrEmpty(_item.Font?.OriginalFontName) ? _item.Font?.Name ?? "宋体" : _item.Font.OriginalFontName;
             _fontSizeBox.Value = Clamp(_item.Font?.Size ?? 10, _fontSizeBox);
             var style = _item.Font?.Style ?? FontStyle.Regular;
             _boldBox.Checked = style.HasFlag(FontStyle.Bold);

@@ -45,10 +45,12 @@ public class RegisterTests
     private static void Select(DataGridView grid, params int[] rows) { grid.ClearSelection(); foreach (var r in rows) grid.Rows[r].Selected = true; }
     private static void Leave(Control box, string text) { box.Text = text; Ui.Call(box, "OnLeave", EventArgs.Empty); }
 
+    private static int Column(DataGridView grid, string name) => grid.Columns.Cast<DataGridViewColumn>().First(c => c.DataPropertyName == name).Index;
+
     /// <summary>Types into a cell of the window's grid the way a user does: edit, change, leave.</summary>
     private static void EditCell(DataGridView grid, int row, string column, Action<Control> change)
     {
-        grid.CurrentCell = grid.Rows[row].Cells[grid.Columns.Cast<DataGridViewColumn>().First(c => c.DataPropertyName == column).Index];
+        grid.CurrentCell = grid.Rows[row].Cells[Column(grid, column)];
         Assert.True(grid.BeginEdit(true));
         change(grid.EditingControl);
         Assert.True(grid.EndEdit());
@@ -61,9 +63,12 @@ public class RegisterTests
         {
             Seed();
             using var form = Open("check");
-            foreach (var (module, template) in new[] { ("check", "支票"), ("deposit", "进账单"), ("settlement", "业务委托书") })
+            foreach (var (module, template) in new[] { ("settlement", "业务委托书"), ("check", "支票"), ("deposit", "进账单"), ("settlement", "业务委托书") })
             {
+                // Each view is left scrolled sideways to a current cell at its right before the next one opens.
+                Grid(form).CurrentCell = Grid(form).Rows[0].Cells[Grid(form).Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).OrderBy(c => c.DisplayIndex).Last().Index];
                 Ui.Call(form, "OpenModule", module);
+                Grid(form).Refresh();
                 Assert.EndsWith(template + ".template.json", Ui.Get<string>(form, "_templatePath"));
                 Assert.Equal((3, 3), (Table(form).Rows.Count, Grid(form).Rows.Count));
                 Ui.Get<NumericUpDown>(form, "_rowSelector").Value = 1;
@@ -111,8 +116,13 @@ public class RegisterTests
             using var form = Open("check");
             Ui.Modal(() => Ui.Click(form, "编辑"), Ui.Fill("okButton", ("amountBox", "999"), ("purposeBox", "改")));
             Assert.Equal((999m, "改"), (Saved()[0].Amount, Saved()[0].Purpose));
-            Ui.Modal(() => Ui.Call(form, "DataGrid_CellDoubleClick", Grid(form), new DataGridViewCellEventArgs(1, 2)), Ui.Fill("okButton", ("payeeBox", "丙公司")));
+            // Mono begins an in-cell edit on the double-click before the handler runs.
+            var payeeCell = Grid(form).Rows[2].Cells[Column(Grid(form), "收款人")];
+            Grid(form).CurrentCell = payeeCell;
+            Assert.True(Grid(form).BeginEdit(true));
+            Ui.Modal(() => Ui.Call(form, "DataGrid_CellDoubleClick", Grid(form), new DataGridViewCellEventArgs(payeeCell.ColumnIndex, 2)), Ui.Fill("okButton", ("payeeBox", "丙公司")));
             Assert.Equal(("丙公司", "333", "丙公司"), (Saved()[3].PayeeName, Saved()[3].PayeeAccount, Table(form).Rows[2]["收款人"]));
+            Assert.Equal(("丙公司", false), (Grid(form).Rows[2].Cells[Column(Grid(form), "收款人")].Value, Grid(form).IsCurrentCellInEditMode));
 
             Ui.Get<NumericUpDown>(form, "_rowSelector").Value = 2;
             Ui.Click(form, "复制");

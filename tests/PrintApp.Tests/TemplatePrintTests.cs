@@ -96,6 +96,7 @@ public class TemplatePrintTests
             });
             Near(payee.Left / mm, (float)shownLeft, 0.01f);
             Near(50 * mm, payee.Width);
+            Assert.Equal("宋体", payee.Font.OriginalFontName); // the template's font, not Mono's substitute
 
             var before = items.Select(i => (i.Left, i.Top)).ToList();
             Ui.Modal(offset.PerformClick, d =>
