@@ -133,7 +133,7 @@ namespace PrintApp
             Margin = new Padding(0, 4, 0, 4)
         };
 
-        private static Button CreateDialogButton(string text, int width)
+        internal static Button CreateDialogButton(string text, int width)
         {
             var font = new Font("微软雅黑", 9.5F);
             var textSize = TextRenderer.MeasureText(text, font);

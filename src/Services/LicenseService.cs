@@ -103,21 +103,12 @@ public static class LicenseService
     public static Task<LicenseRequest> ExportMachineRequestAsync(string? licenseKey) =>
         Task.Run(() => BuildRequest(licenseKey, LoadSavedCustomerName(), null));
 
+    /// <summary>授权无效的原因；有效的授权由 RegistrationForm 自己描述（BuildStatusText）。</summary>
     public static string DescribeStatus(LicenseStatus? status)
     {
-        if (status == null)
-            return "未激活";
-        if (!status.Valid)
-            return string.IsNullOrWhiteSpace(status.Message) ? "未激活" : status.Message!;
-
-        var parts = new List<string> { "有效" };
-        if (!string.IsNullOrWhiteSpace(status.CustomerName))
-            parts.Add(status.CustomerName!);
-        if (!string.IsNullOrWhiteSpace(status.ExpiresAt))
-            parts.Add($"到期 {status.ExpiresAt}");
-        if (status.Seats.HasValue)
-            parts.Add($"电脑 {status.UsedSeats ?? 0}/{status.Seats}");
-        return string.Join(" | ", parts);
+        if (status?.Valid == true)
+            return "有效";
+        return string.IsNullOrWhiteSpace(status?.Message) ? "未激活" : status!.Message!;
     }
 
     private static LicenseStatus NotActivated(string? reason) => new()
