@@ -358,6 +358,8 @@ public partial class Form1 : Form
 
     private void OpenModule(string key)
     {
+        // Clicking a tab commits a cell edit on Windows, where the grid loses the focus; Mono keeps it.
+        _dataGrid.EndEdit();
         switch (key)
         {
             case "home":

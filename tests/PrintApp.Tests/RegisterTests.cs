@@ -65,8 +65,15 @@ public class RegisterTests
             using var form = Open("check");
             foreach (var (module, template) in new[] { ("settlement", "业务委托书"), ("check", "支票"), ("deposit", "进账单"), ("settlement", "业务委托书") })
             {
-                // Each view is left scrolled sideways to a current cell at its right before the next one opens.
+                // Each view is left scrolled sideways to a current cell at its right before the next one opens,
+                // the 进账单 view with a value typed into a cell and not yet entered.
                 Grid(form).CurrentCell = Grid(form).Rows[0].Cells[Grid(form).Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).OrderBy(c => c.DisplayIndex).Last().Index];
+                if (template == "业务委托书" && Ui.Get<string>(form, "_templatePath").EndsWith("进账单.template.json"))
+                {
+                    Grid(form).CurrentCell = Grid(form).Rows[0].Cells[Column(Grid(form), "票据号码")];
+                    Assert.True(Grid(form).BeginEdit(true));
+                    Grid(form).EditingControl.Text = "ZP00099";
+                }
                 Ui.Call(form, "OpenModule", module);
                 Grid(form).Refresh();
                 Assert.EndsWith(template + ".template.json", Ui.Get<string>(form, "_templatePath"));
@@ -79,6 +86,7 @@ public class RegisterTests
                 Assert.Equal(("丁公司", "50"), (Preview(form)["收款人"], Preview(form)["金额"]));
             }
             Assert.Equal(("2024", "05", "03"), (Preview(form)["年"], Preview(form)["月"], Preview(form)["日"]));
+            Assert.Equal("ZP00099", Saved()[0].TicketNumber);
         });
     }
 

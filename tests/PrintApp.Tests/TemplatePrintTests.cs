@@ -272,8 +272,9 @@ public class TemplatePrintTests
         });
     }
 
-    // Printed as every record's 用途, so this test's PDFs are told from those of other runs.
-    private static string Mark => Path.GetFileName(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")).Substring(0, 12);
+    // Printed as every record's 用途, so this test's PDFs are told from those of other runs;
+    // upper case, since a printed "ff" comes back from pdftotext as a ligature.
+    private static string Mark => Path.GetFileName(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")).Substring(0, 12).ToUpperInvariant();
 
     // The cheque view: 乙公司 row 0, voided 丙公司 row 1, 丁公司 row 2 (an empty record first, not printable);
     // with an extension, on a copy of the cheque template (a .dtz holds the same JSON: the stand-in's form).
