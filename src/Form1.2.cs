@@ -606,7 +606,8 @@ namespace PrintApp
             }
 
             var record = new CheckRecord();
-            var lastPrintDate = _registeredRecords.LastOrDefault();
+            // New records go in at the top, so the first record is the newest.
+            var lastPrintDate = _registeredRecords.FirstOrDefault();
             if (lastPrintDate != null)
             {
                 record.PrintDate = lastPrintDate.PrintDate;

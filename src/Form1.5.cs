@@ -62,10 +62,11 @@ public partial class Form1 : Form
                 // The rest of the line after the subject loses separators and dashes from both
                 // ends, so "X：¥1,200" leaves "¥1,200", which TryParseExpenseAmount reads as 1200.
                 var amountText = line[subject.Length..].Trim(' ', '\t', ':', '：', ',', '，', '-', '—');
-                if (TryParseExpenseAmount(amountText, out var knownAmount))
-                    result[subject] = knownAmount;
-                // A line that starts with a known subject is consumed even when its amount fails
-                // to parse, so it never reaches the generic split below.
+                // A longer name that only begins with a known subject ("办公费用 100") leaves no
+                // amount here and goes on to the generic split below.
+                if (!TryParseExpenseAmount(amountText, out var knownAmount))
+                    continue;
+                result[subject] = knownAmount;
                 matched = true;
                 break;
             }
@@ -75,8 +76,10 @@ public partial class Form1 : Form
 
             // Fallback for subjects that are not known: the last token is the amount and every
             // earlier token is joined without spaces. For example "Taxi fare: 35" gives the
-            // subject "Taxifare" and the amount 35.
-            var parts = line.Split(new[] { ' ', '\t', ':', '：', ',', '，' }, StringSplitOptions.RemoveEmptyEntries);
+            // subject "Taxifare" and the amount 35. A comma that groups thousands ("1,200") is
+            // dropped first, so it does not split the amount.
+            var parts = System.Text.RegularExpressions.Regex.Replace(line, @"(?<=\d),(?=\d{3}(?!\d))", "")
+                .Split(new[] { ' ', '\t', ':', '：', ',', '，' }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length < 2 || !TryParseExpenseAmount(parts[^1], out var amount))
                 continue;
 
@@ -89,8 +92,8 @@ public partial class Form1 : Form
     }
 
     /// <summary>
-    /// Strips currency signs and commas, then tries the current culture and then the invariant one,
-    /// so "1234.50" still parses where the local decimal mark differs. Blank text is a failure
+    /// Strips currency signs and commas, then tries the invariant culture and then the current one,
+    /// so "1234.50" is 1234.5 even where the local group mark is a period. Blank text is a failure
     /// here, unlike TryParseStatusAmount.
     /// </summary>
     private static bool TryParseExpenseAmount(string? text, out decimal amount)
@@ -102,8 +105,8 @@ public partial class Form1 : Form
             return false;
         }
 
-        return decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out amount)
-            || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
+        return decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out amount)
+            || decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out amount);
     }
 
     /// <summary>
@@ -719,8 +722,8 @@ public partial class Form1 : Form
             return true;
         }
 
-        return decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out amount)
-             || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
+        return decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out amount)
+             || decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out amount);
     }
 
     private static string FormatStatusAmount(decimal amount)
@@ -743,7 +746,9 @@ public partial class Form1 : Form
                 dict[col.ColumnName] = row[col]?.ToString() ?? "";
 
             // 确保 "0".."N" 和 "1".."N+1" 都能访问（Excel 读经常是 1-based 列名）
-            for (int i = 0; i < _excelData.Columns.Count; i++)
+            // The last column goes first, so each 1-based key overwrites the 0-based key of the
+            // same number: "1" is the first column, "0" stays the first column too.
+            for (int i = _excelData.Columns.Count - 1; i >= 0; i--)
             {
                 // Index keys are written after the named columns, so a column whose header is
                 // itself a number like "2" is replaced in the dictionary by the positional value.

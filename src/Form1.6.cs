@@ -30,7 +30,8 @@ namespace PrintApp
 
             if (_template == null)
             {
-                g.DrawString("请打开模板文件", new Font("微软雅黑", 14), Brushes.White, 20, 20);
+                using (var font = new Font("微软雅黑", 14))
+                    g.DrawString("请打开模板文件", font, Brushes.White, 20, 20);
                 return;
             }
 
@@ -286,7 +287,7 @@ namespace PrintApp
                                 }
                                 else if (hasManualBreak || isMultilineLayout)
                                 {
-                                    var sf = new StringFormat { Trimming = StringTrimming.None };
+                                    using var sf = new StringFormat { Trimming = StringTrimming.None };
                                     float currentFontSize = fontSize;
                                     float minFontSize = Math.Max(2f * scale, 0.5f);
                                     // Shrinks in 0.5 × scale steps until the text, wrapped to the
@@ -424,7 +425,7 @@ namespace PrintApp
 
                 using (Font font = new Font(fontName, fontSize))
                 {
-                    StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                    using StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
                     // More than 11 digits drops the leading digits that have no cell.
                     for (int i = 0; i < pureNumber.Length && i < totalColumns; i++)
                     {
@@ -451,7 +452,7 @@ namespace PrintApp
 
                 using (Font font = new Font(fontName, fontSize))
                 {
-                    StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+                    using StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
                     // Characters share the width equally. A long text in a narrow box shrinks the
                     // cells but not the font.
                     float charWidth = rect.Width / text.Length;
@@ -528,7 +529,7 @@ namespace PrintApp
                         {
                             // Text that does not fit the box ends with an ellipsis instead of
                             // spilling out.
-                            StringFormat sf = new StringFormat
+                            using StringFormat sf = new StringFormat
                             {
                                 Trimming = StringTrimming.EllipsisCharacter
                             };

@@ -53,8 +53,8 @@ namespace PrintApp
                             // For multiline text, use remaining page width/height as available area
                             float pageW = _template.PWidth > 0 ? _template.PWidth * 100f : 800f;
                             float pageH = _template.PHeight > 0 ? _template.PHeight * 100f : 1100f;
-                            pixelW = item.Width > 0 ? item.Width * scale : (pageW - pixelX);
-                            pixelH = item.Height > 0 ? item.Height * scale : (pageH - pixelY);
+                            pixelW = item.Width > 0 ? item.Width * scale : (pageW * scale - pixelX);
+                            pixelH = item.Height > 0 ? item.Height * scale : (pageH * scale - pixelY);
                         }
                         else
                         {
@@ -133,7 +133,9 @@ namespace PrintApp
 
                     if (!string.IsNullOrEmpty(strValue))
                     {
-                        Font itemFont = item.Font ?? new Font("宋体", 10);
+                        // A font made here for an item without one is released after the item is drawn.
+                        using Font? ownFont = item.Font == null ? new Font("宋体", 10) : null;
+                        Font itemFont = item.Font ?? ownFont!;
                         using (SolidBrush brush = new SolidBrush(item.Color))
                         {
                             // 分散对齐：显式标记，或宽度超过100的货币数字字段
@@ -145,7 +147,7 @@ namespace PrintApp
                             {
                                 if (strValue.Contains("\n") || item.Multiline)
                                 {
-                                    StringFormat stringFormat = new StringFormat();
+                                    using StringFormat stringFormat = new StringFormat();
                                     stringFormat.Trimming = StringTrimming.None;
                                     float fontSize = itemFont.Size;
                                     float minFontSize = 4;
@@ -471,6 +473,10 @@ namespace PrintApp
         private bool HandleTemplateEditShortcut(Keys keyData)
         {
             if (!_isEditMode) return false;
+            // Keys typed into a text box (an input, a grid cell editor) stay with that box.
+            Control focused = ActiveControl;
+            while (focused is ContainerControl container && container.ActiveControl != null) focused = container.ActiveControl;
+            if (focused is TextBoxBase && focused.Focused) return false;
 
             Keys key = keyData & Keys.KeyCode;
             if (key == Keys.Delete)
@@ -517,6 +523,9 @@ namespace PrintApp
         {
             if (!_isEditMode || e.Button != MouseButtons.Left) return;
             var pt = new PointF(e.X, e.Y);
+            // A click on the preview takes the focus from a text box, so Delete and the arrows
+            // reach the template items again.
+            _previewPanel.Focus();
 
             // The second press of a double-click only waits: MouseDoubleClick opens the properties
             // once the button is up. A dialog opened here takes the release, and Mono then keeps

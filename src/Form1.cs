@@ -41,9 +41,13 @@ namespace PrintApp
                 {
                     try
                     {
+                        LoadExcel(ofd.FileName, false);
+                        // LoadExcel reports its own failure and keeps the old path; the template
+                        // then keeps its old data file too.
+                        if (_excelPath != ofd.FileName)
+                            return;
                         _template.Datafilename = ofd.FileName;
                         SaveCurrentTemplateDataSettings();
-                        LoadExcel(ofd.FileName, false);
                         _excelPath = ofd.FileName;
                         UpdateTemplateInfo();
                         _previewPanel.Invalidate();

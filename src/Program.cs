@@ -51,7 +51,8 @@ namespace PrintApp
             btnDelete.Click += (s, e) => DeleteDataRecords();
 
             var btnSave = CreateSidebarButton("保存当前数据", false);
-            btnSave.Click += (s, e) => { SaveInputRecord(false); MessageBox.Show("登记已保存", "完成", MessageBoxButtons.OK, MessageBoxIcon.Information); };
+            // With no record registered SaveInputRecord saves nothing, so nothing is reported.
+            btnSave.Click += (s, e) => { if (_registeredRecords!.Count == 0) return; SaveInputRecord(false); MessageBox.Show("登记已保存", "完成", MessageBoxButtons.OK, MessageBoxIcon.Information); };
             var btnImport = CreateSidebarButton("迁移旧Excel资料", false);
             btnImport.Click += (s, e) => ImportLegacyExcelIntoRegistry();
             var btnPayers = CreateSidebarButton("维护出票人", false);
@@ -394,7 +395,7 @@ namespace PrintApp
             record.SettlementMark = _inputSettlementMark!.Text.Trim();
             record.Notes = _inputNotes!.Text.Trim();
             var amountText = _inputAmount!.Text.Replace("¥", "").Replace("￥", "").Replace(",", "").Trim();
-            record.Amount = decimal.TryParse(amountText, out var amount) ? amount : 0;
+            record.Amount = BusinessValueParser.TryParseAmount(amountText, out var amount) ? amount : 0;
             SyncPartiesFromRecord(record);
             SyncRegistryGridToStore(true);
             RefreshRegisteredPrintData();
@@ -406,7 +407,7 @@ namespace PrintApp
         {
             SaveInputRecord(false);
             var record = new CheckRecord { PrintDate = DateTime.Today };
-            var last = _registeredRecords!.LastOrDefault();
+            var last = _registeredRecords!.FirstOrDefault();
             if (last != null)
             {
                 record.PayerName = last.PayerName;

@@ -8,7 +8,7 @@ public static class AppFontPolicy {
     public static Font Create(float size, GraphicsUnit unit = GraphicsUnit.Point) =>
         new(FamilyName, Math.Max(size, 0.5f), FontStyle.Regular, unit);
     public static Font Normalize(Font? source, float fallbackSize = 10f) =>
-        source is null ? Create(fallbackSize) : (Font)source.Clone();
+        source is null ? Create(fallbackSize) : Create(source.Size, source.Unit);
 
     public static string[] GetChineseFontNames() {
         var names = new SortedSet<string>(StringComparer.CurrentCultureIgnoreCase);

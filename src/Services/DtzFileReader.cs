@@ -139,9 +139,9 @@ namespace PrintApp.Services
             using var process = Process.Start(psi);
             if (process == null) throw new Exception("无法启动 DtzFieldAnalyzer");
 
-            // 并发读取 stdout 和 stderr（stderr 为异步，避免管道缓冲区满时死锁）
+            // 并发读取 stdout 和 stderr（均为异步：避免管道缓冲区满时死锁，进程挂起时超时等待也能生效）
             var stderrTask = process.StandardError.ReadToEndAsync();
-            string stdout = process.StandardOutput.ReadToEnd();
+            var stdoutTask = process.StandardOutput.ReadToEndAsync();
 
             if (!process.WaitForExit(timeoutMs))
             {
@@ -149,6 +149,7 @@ namespace PrintApp.Services
                 throw new Exception("DtzFieldAnalyzer 超时未响应");
             }
 
+            string stdout = stdoutTask.GetAwaiter().GetResult();
             string stderr = stderrTask.GetAwaiter().GetResult();
             return (process.ExitCode, stdout, stderr);
         }
@@ -173,7 +174,7 @@ namespace PrintApp.Services
 
         private static GraphicsList ParseJsonString(string json)
         {
-            var doc = JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
 
             var template = new GraphicsList();
@@ -272,7 +273,7 @@ namespace PrintApp.Services
                 {
                     if (data[i] == 0x89 && data[i + 1] == 0x50 && data[i + 2] == 0x4E && data[i + 3] == 0x47)
                     {
-                        for (int j = i + 8; j < data.Length - 8; j++)
+                        for (int j = i + 8; j <= data.Length - 8; j++)
                         {
                             if (data[j] == 0x49 && data[j + 1] == 0x45 && data[j + 2] == 0x4E && data[j + 3] == 0x44)
                             {

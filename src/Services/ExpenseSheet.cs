@@ -153,6 +153,7 @@ public static class ExpenseSheet
     private static readonly char[] SubjectAmountSeparators = [' ', '\t', ':', '：', ',', '，'];
     private static readonly char[] AmountTrimChars = [' ', '\t', ':', '：', ',', '，', '-', '—'];
     private static readonly Regex MultiSpaceRun = new(@"[ \t]{2,}", RegexOptions.Compiled);
+    private static readonly Regex ThousandsComma = new(@"(?<=\d),(?=\d{3}(?!\d))", RegexOptions.Compiled);
     private static readonly Regex TrailingAmount = new(
         @"^(?<subject>.*?\D)(?<amount>[¥￥]?\d[\d,]*(?:\.\d+)?)$",
         RegexOptions.Compiled);
@@ -193,10 +194,11 @@ public static class ExpenseSheet
                     continue;
 
                 var amountText = line[subject.Length..].Trim(AmountTrimChars);
-                if (TryParseAmount(amountText, out var amount))
-                    result[subject] = amount;
-                // A line starting with a known subject is consumed even when its amount does not
-                // parse, so it never falls through to the unknown-subject rules.
+                // A longer name that only begins with a known subject ("办公费用 100") leaves no
+                // amount here and falls through to the unknown-subject rules.
+                if (!TryParseAmount(amountText, out var amount))
+                    continue;
+                result[subject] = amount;
                 matched = true;
                 break;
             }
@@ -205,8 +207,9 @@ public static class ExpenseSheet
                 continue;
 
             // A line with no known subject is split on spaces, colons and commas, and the last
-            // piece is taken as the amount; "餐费 120" gives subject "餐费" and amount 120.
-            var parts = line.Split(SubjectAmountSeparators, StringSplitOptions.RemoveEmptyEntries);
+            // piece is taken as the amount; "餐费 120" gives subject "餐费" and amount 120. A comma
+            // that groups thousands ("1,200") is dropped first, so it does not split the amount.
+            var parts = ThousandsComma.Replace(line, "").Split(SubjectAmountSeparators, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length >= 2 && TryParseAmount(parts[^1], out var lastPartAmount))
             {
                 // The remaining pieces are joined without separators, so "会务 餐饮 300" is stored

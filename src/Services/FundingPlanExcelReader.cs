@@ -180,6 +180,11 @@ public static class FundingPlanExcelReader
                     System.Globalization.CultureInfo.InvariantCulture);
         }
 
+        // A formula with no numeric result (empty text, an error) counts as 0: its source text
+        // is no amount.
+        if (cell.CellType == CellType.Formula)
+            return 0m;
+
         // Text cells fall through to here. Blank text counts as 0, and anything that does not
         // parse as an amount throws with its 1-based row and column.
         var text = cell.ToString()?.Trim() ?? "";

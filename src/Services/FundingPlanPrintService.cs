@@ -33,13 +33,13 @@ public static class FundingPlanPrintService
         {
             new FundingPlanLine("人员经费", amounts.PersonnelFunds),
             new FundingPlanLine("公用经费", amounts.PublicFunds)
-        }.Where(line => line.Amount != 0m).ToArray();
+        }.Where(line => MoneyConvert.RoundToCents(line.Amount) != 0m).ToArray();
         // The household subsidy goes on its own page. A zero amount leaves that page out entirely,
         // so the result has 0, 1 or 2 pages.
         var family = new[]
         {
             new FundingPlanLine("对个人和家庭的补助", amounts.FamilySubsidy)
-        }.Where(line => line.Amount != 0m).ToArray();
+        }.Where(line => MoneyConvert.RoundToCents(line.Amount) != 0m).ToArray();
 
         var pages = new List<FundingPlanPrintPage>(2);
         if (personnel.Length > 0)

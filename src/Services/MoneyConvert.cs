@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 
 namespace PrintApp.Services
@@ -46,15 +47,16 @@ namespace PrintApp.Services
 
             numstr = numstr.Trim().Replace("¥", "").Replace(",", "").Replace("￥", "");
 
-            if (!decimal.TryParse(numstr, out decimal num))
+            if (!decimal.TryParse(numstr, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal num))
                 return numstr;
 
-            if (num == 0)
+            // Money rounds half up to the fen, and an amount that rounds to nothing is zero.
+            if (Math.Round(num, 2, MidpointRounding.AwayFromZero) == 0)
                 return "零元整";
 
             bool isNegative = num < 0;
             num = Math.Abs(num);
-            num = Math.Round(num, 2);
+            num = Math.Round(num, 2, MidpointRounding.AwayFromZero);
 
             // 整数部分
             long integerPart = (long)num;
@@ -185,7 +187,7 @@ namespace PrintApp.Services
                 char c = text[i];
                 if (char.IsDigit(c))
                 {
-                    sb.Append(ChineseDigits[c - '0']);
+                    sb.Append(ChineseDigits[(int)char.GetNumericValue(c)]);
                 }
             }
 
@@ -204,7 +206,7 @@ namespace PrintApp.Services
                 char c = text[i];
                 if (char.IsDigit(c))
                 {
-                    result.Append(ChineseDigits[c - '0']);
+                    result.Append(ChineseDigits[(int)char.GetNumericValue(c)]);
                 }
                 else
                 {
@@ -264,7 +266,7 @@ namespace PrintApp.Services
 
             numstr = numstr.Trim().Replace("¥", "").Replace(",", "").Replace("￥", "");
 
-            if (decimal.TryParse(numstr, out decimal num))
+            if (decimal.TryParse(numstr, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal num))
             {
                 return "¥" + num.ToString("N2");
             }

@@ -166,6 +166,9 @@ public class ModuleTests
                 Assert.Equal("选择工作表", said[1]);
                 Assert.StartsWith("成功: 数据文件路径已更新并保存到模板。", said[2]);
                 Assert.Equal("新单位 88", Text(Ui.Get<DataTable>(form, "_excelData").Rows.Cast<DataRow>().Single(), "报账单位", "报销金额"));
+                // A template may also name a column by its number, counted from 1.
+                var byNumber = (Dictionary<string, string>)Ui.Call(form, "GetRowData", 0);
+                Assert.Equal(("新单位", "88"), (byNumber["1"], byNumber["2"]));
                 var stored = TemplateFileStore.Load(templatePath);
                 Assert.Equal(workbook, stored.Datafilename);
                 Assert.Equal(2, stored.Datafileindex);
@@ -206,8 +209,8 @@ public class ModuleTests
             Assert.Equal(new[] { "办公费 300", "打车费 35.5" },
                 read.Subjects.Where(s => s.Amount != 0).Select(s => s.Subject + " " + s.Amount.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 
-            var typed = (Dictionary<string, decimal>)Ui.Call(typeof(Form1), "ParseExpenseSubjectSummary", "办公费：¥1,200；合计 1235\n打车费 35");
-            Assert.Equal(new Dictionary<string, decimal> { ["办公费"] = 1200, ["打车费"] = 35 }, typed);
+            var typed = (Dictionary<string, decimal>)Ui.Call(typeof(Form1), "ParseExpenseSubjectSummary", "办公费：¥1,200；合计 1235\n打车费 35；资料费 1,200");
+            Assert.Equal(new Dictionary<string, decimal> { ["办公费"] = 1200, ["打车费"] = 35, ["资料费"] = 1200 }, typed);
         });
     }
 

@@ -159,6 +159,10 @@ public class RegisterTests
     {
         Ui.Run(() =>
         {
+            // With nothing registered (and no cheque view to start a record) the sidebar's save
+            // has nothing to save, and says nothing.
+            using (var empty = Open("expense"))
+                Assert.Empty(Ui.Modal(() => Ui.Click(empty, "保存当前数据")));
             Seed();
             using var form = Open("check");
             Leave(Box(form, "_inputPurpose"), "办公");
@@ -441,6 +445,20 @@ public class RegisterTests
             Assert.Equal((3000m, "3000"), (Saved()[3].Amount, Table(form).Rows[2]["金额"]));
             EditCell(Grid(form), 2, "金额", box => box.Text = " ");
             Assert.Equal(0m, Saved()[3].Amount);
+
+            // Where the period groups digits (de-DE), "1200.50" is still 1200.5, in words too.
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Ui.Modal(() => Ui.Click(form, "新增"), Ui.Fill("okButton", ("payeeBox", "丙公司"), ("amountBox", "1200.50")));
+                Assert.Equal(1200.5m, Saved()[0].Amount);
+                Assert.Equal("壹仟贰佰元伍角整", MoneyConvert.GetUpperMoney(Preview(form)["金额"]));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         });
     }
 

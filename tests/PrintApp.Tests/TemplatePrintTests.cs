@@ -43,6 +43,12 @@ public class TemplatePrintTests
             Assert.Equal(new[] { "编辑模板字段" }, said);
             Assert.Equal("用途：", purpose.Prefix);
 
+            // Keys typed into a text box stay with it; a click on the preview takes them back.
+            var purposeBox = Ui.Get<TextBox>(form, "_inputPurpose");
+            Assert.True(purposeBox.Focus());
+            Assert.False(Key(form, Keys.Delete) || Key(form, Keys.Left));
+            Assert.Contains(purpose, items);
+
             var amount = items.First(i => i.Field == "金额");
             Drag(form, Center(Rect(form, amount)), 0, 0);
             Assert.True(Key(form, Keys.Delete));
