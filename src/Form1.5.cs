@@ -105,8 +105,7 @@ public partial class Form1 : Form
             return false;
         }
 
-        return decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out amount)
-            || decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out amount);
+        return BusinessValueParser.TryParseAmount(text, out amount);
     }
 
     /// <summary>
@@ -715,15 +714,8 @@ public partial class Form1 : Form
     /// </summary>
     private static bool TryParseStatusAmount(string? text, out decimal amount)
     {
-        text = (text ?? "").Replace("¥", "").Replace("￥", "").Replace(",", "").Trim();
-        if (string.IsNullOrWhiteSpace(text))
-        {
-            amount = 0;
-            return true;
-        }
-
-        return decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out amount)
-             || decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out amount);
+        // The shared parser: blank is 0, the invariant culture goes first.
+        return BusinessValueParser.TryParseAmount(text, out amount);
     }
 
     private static string FormatStatusAmount(decimal amount)

@@ -48,7 +48,6 @@ namespace PrintApp
                             return;
                         _template.Datafilename = ofd.FileName;
                         SaveCurrentTemplateDataSettings();
-                        _excelPath = ofd.FileName;
                         UpdateTemplateInfo();
                         _previewPanel.Invalidate();
                         MessageBox.Show("数据文件路径已更新并保存到模板。\n新路径: " + ofd.FileName, "成功", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -50,13 +50,14 @@ namespace PrintApp.Services
             if (!decimal.TryParse(numstr, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal num))
                 return numstr;
 
-            // Money rounds half up to the fen, and an amount that rounds to nothing is zero.
-            if (Math.Round(num, 2, MidpointRounding.AwayFromZero) == 0)
+            // Money rounds half up to the fen, before the zero check: an amount that rounds to
+            // nothing is zero.
+            num = Math.Round(num, 2, MidpointRounding.AwayFromZero);
+            if (num == 0)
                 return "零元整";
 
             bool isNegative = num < 0;
             num = Math.Abs(num);
-            num = Math.Round(num, 2, MidpointRounding.AwayFromZero);
 
             // 整数部分
             long integerPart = (long)num;
