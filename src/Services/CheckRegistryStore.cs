@@ -373,13 +373,13 @@ INSERT INTO Records (
             var amount = ParseAmount(amountText);
             var printDate = ReadDepositDate(depositSheet, row) ?? DateTime.Today;
             var payer = FindParty(Data.Payers, CellText(depositSheet, row, 4));
-            var payee2 = FindParty(Data.Payees, payee);
+            var payeeParty = FindParty(Data.Payees, payee);
             var record = new CheckRecord
             {
                 PrintDate = printDate,
                 PayeeName = payee,
-                PayeeAccount = CellText(depositSheet, row, 8, payee2?.Account ?? ""),
-                PayeeBank = CellText(depositSheet, row, 9, payee2?.Bank ?? ""),
+                PayeeAccount = CellText(depositSheet, row, 8, payeeParty?.Account ?? ""),
+                PayeeBank = CellText(depositSheet, row, 9, payeeParty?.Bank ?? ""),
                 Amount = amount,
                 Purpose = CellText(checkSheet, row, 6),
                 PayerName = CellText(depositSheet, row, 4, payer?.Name ?? ""),

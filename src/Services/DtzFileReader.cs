@@ -97,7 +97,7 @@ namespace PrintApp.Services
                 if (rowItems.Count < 2) continue;
                 float targetFontSize = rowItems.Max(i => i.Font?.Size ?? 0);
                 float targetHeight = rowItems.Max(i => i.Height);
-                float targetTop = (float)rowItems.Average(i => i.Top);
+                float targetTop = rowItems.Average(i => i.Top);
 
                 foreach (var item in rowItems)
                 {
@@ -347,8 +347,8 @@ namespace PrintApp.Services
                     continue;
 
                 int index = ColumnLetterToIndex(item.Field);
-                if (index < 0 && int.TryParse(item.Field, out int csharpIndex) && csharpIndex >= 1)
-                    index = csharpIndex - 1;
+                if (index < 0 && int.TryParse(item.Field, out int columnNumber) && columnNumber >= 1)
+                    index = columnNumber - 1;
 
                 if (index >= 0 && index < colList.Count)
                     item.Field = colList[index];

@@ -226,10 +226,10 @@ public static class ExpenseSheet
             if (!match.Success)
                 continue;
 
-            var unknownSubject2 = match.Groups["subject"].Value.Trim(AmountTrimChars);
+            var trailingSubject = match.Groups["subject"].Value.Trim(AmountTrimChars);
             if (TryParseAmount(match.Groups["amount"].Value, out var unknownAmount)
-                && !string.IsNullOrWhiteSpace(unknownSubject2))
-                result[unknownSubject2] = unknownAmount;
+                && !string.IsNullOrWhiteSpace(trailingSubject))
+                result[trailingSubject] = unknownAmount;
         }
 
         return result;

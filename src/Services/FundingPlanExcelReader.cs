@@ -99,15 +99,15 @@ public static class FundingPlanExcelReader
             var row = sheet.GetRow(rowIndex);
             if (row == null)
                 continue;
-            for (short columnShort = row.FirstCellNum; columnShort < row.LastCellNum; columnShort++)
+            for (short columnIndex = row.FirstCellNum; columnIndex < row.LastCellNum; columnIndex++)
             {
-                if (columnShort < 0)
+                if (columnIndex < 0)
                     continue;
-                var text = Normalize(FormatCell(row.GetCell(columnShort), formatter, evaluator));
+                var text = Normalize(FormatCell(row.GetCell(columnIndex), formatter, evaluator));
                 var match = Regex.Match(text, @"^(?<month>[1-9]|1[0-2])月申请数$");
                 if (match.Success)
                     result[int.Parse(match.Groups["month"].Value,
-                        System.Globalization.CultureInfo.InvariantCulture)] = columnShort;
+                        System.Globalization.CultureInfo.InvariantCulture)] = columnIndex;
             }
         }
         return result;

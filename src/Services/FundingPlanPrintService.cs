@@ -141,10 +141,10 @@ public static class FundingPlanPrintService
         // 645.16 is 25.4², the square millimetres in a square inch. The sheet is 190 × 265 mm,
         // about 78.04 sq in, so the pixel cap allows about √(16e6 / 78.04) ≈ 452 dpi.
         const float paperAreaSquareInches = PaperWidthMm * PaperHeightMm / 645.16f;
-        var pixelStrictDpi = (float)Math.Sqrt(MaxRasterPixels / paperAreaSquareInches);
+        var pixelCapDpi = (float)Math.Sqrt(MaxRasterPixels / paperAreaSquareInches);
         // The fallback floor applies last, so the result never drops below 180 dpi even if the
         // pixel cap falls lower.
-        return Math.Max(Math.Min(requestedDpi, pixelStrictDpi), FallbackRasterDpi);
+        return Math.Max(Math.Min(requestedDpi, pixelCapDpi), FallbackRasterDpi);
     }
 
     public static void DrawPage(Graphics graphics, RectangleF bounds, FundingPlanPrintPage page)

@@ -175,13 +175,13 @@ namespace PrintApp.Services
             return sb.ToString();
         }
 
-        public static string GetUpperDate(string num)
+        public static string GetUpperDate(string dateText)
         {
-            if (string.IsNullOrWhiteSpace(num))
+            if (string.IsNullOrWhiteSpace(dateText))
                 return "";
 
             StringBuilder sb = new();
-            string text = num.Trim();
+            string text = dateText.Trim();
 
             for (int i = 0; i < text.Length; i++)
             {
