@@ -26,7 +26,7 @@ namespace PrintApp
 
         public DatePickerDialog(DateTime date)
         {
-            SelectedDate = ClampToCalendar(date.Date);
+            SelectedDate = TodayIfOutsideCalendar(date.Date);
             InitializeComponent();
             _calendar.SetDate(SelectedDate);
             // Hooked after the first SetDate so setting the start date cannot close the dialog.
@@ -71,7 +71,7 @@ namespace PrintApp
             Close();
         }
 
-        private DateTime ClampToCalendar(DateTime date)
+        private DateTime TodayIfOutsideCalendar(DateTime date)
         {
             if (date < _calendar.MinDate)
                 return DateTime.Today;

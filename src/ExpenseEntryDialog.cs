@@ -190,10 +190,10 @@ namespace PrintApp
             }
 
             // The paid amount is worked out as the row writer does: unpaid clamped to 0..total.
-            var unpaidText = BusinessValueParser.TryParseAmount(_unpaidText.Text, out var unpaid)
+            var paidText = BusinessValueParser.TryParseAmount(_unpaidText.Text, out var unpaid)
                 ? FormatTotal(Math.Max(0, total - Math.Min(Math.Max(0, unpaid), total)))
                 : "—";
-            _totalLabel.Text = $"合计：{FormatTotal(total)} 元　　实际付款：{unpaidText} 元";
+            _totalLabel.Text = $"合计：{FormatTotal(total)} 元　　实际付款：{paidText} 元";
             _totalLabel.ForeColor = Color.FromArgb(30, 41, 59);
         }
 

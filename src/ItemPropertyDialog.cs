@@ -51,8 +51,8 @@ namespace PrintApp
             tabs.TabPages.Add(style);
             Controls.Add(tabs);
 
-            var t1 = CreateGrid(8);
-            content.Controls.Add(t1);
+            var contentGrid = CreateGrid(8);
+            content.Controls.Add(contentGrid);
             _textBox = NewTextBox(); _fieldBox = NewTextBox(); _descripBox = NewTextBox(); _prefixBox = NewTextBox(); _suffixBox = NewTextBox();
             _formatBox = NewCombo("无", "大写金额", "会计专用", "货币数字", "当前年", "当前月", "当前日", "大写数字", "支票日期", "支票大写金额");
             _typeBox = NewCombo(Enum.GetNames(typeof(GraphicType)));
@@ -60,31 +60,31 @@ namespace PrintApp
             _verticalBox = new CheckBox { Text = "竖排", AutoSize = true };
             _distributeBox = new CheckBox { Text = "分散", AutoSize = true };
             _lockedBox = new CheckBox { Text = "锁定", AutoSize = true };
-            AddRow(t1, 0, "显示文字", _textBox);
-            AddRow(t1, 1, "绑定字段", _fieldBox);
-            AddRow(t1, 2, "字段说明", _descripBox);
-            AddRow(t1, 3, "前缀", _prefixBox);
-            AddRow(t1, 4, "后缀", _suffixBox);
-            AddRow(t1, 5, "格式", _formatBox);
-            AddRow(t1, 6, "类型", _typeBox);
-            AddRow(t1, 7, "选项", Flow(_multilineBox, _verticalBox, _distributeBox, _lockedBox));
+            AddRow(contentGrid, 0, "显示文字", _textBox);
+            AddRow(contentGrid, 1, "绑定字段", _fieldBox);
+            AddRow(contentGrid, 2, "字段说明", _descripBox);
+            AddRow(contentGrid, 3, "前缀", _prefixBox);
+            AddRow(contentGrid, 4, "后缀", _suffixBox);
+            AddRow(contentGrid, 5, "格式", _formatBox);
+            AddRow(contentGrid, 6, "类型", _typeBox);
+            AddRow(contentGrid, 7, "选项", Flow(_multilineBox, _verticalBox, _distributeBox, _lockedBox));
 
-            var t2 = CreateGrid(7);
-            position.Controls.Add(t2);
+            var positionGrid = CreateGrid(7);
+            position.Controls.Add(positionGrid);
             _leftBox = NewNumber(-10000, 10000, 2); _topBox = NewNumber(-10000, 10000, 2);
             _widthBox = NewNumber(0, 10000, 2); _heightBox = NewNumber(0, 10000, 2);
             _charPitchBox = NewNumber(0, 200, 2); _angleBox = NewNumber(-360, 360, 0);
             _alignBox = NewCombo("左对齐", "居中", "右对齐"); _valignBox = NewCombo("顶部", "居中", "底部");
-            AddRow(t2, 0, "左(mm)", _leftBox);
-            AddRow(t2, 1, "上(mm)", _topBox);
-            AddRow(t2, 2, "宽(mm)", _widthBox);
-            AddRow(t2, 3, "高(mm)", _heightBox);
-            AddRow(t2, 4, "字距", _charPitchBox);
-            AddRow(t2, 5, "角度", _angleBox);
-            AddRow(t2, 6, "对齐", Flow(_alignBox, _valignBox));
+            AddRow(positionGrid, 0, "左(mm)", _leftBox);
+            AddRow(positionGrid, 1, "上(mm)", _topBox);
+            AddRow(positionGrid, 2, "宽(mm)", _widthBox);
+            AddRow(positionGrid, 3, "高(mm)", _heightBox);
+            AddRow(positionGrid, 4, "字距", _charPitchBox);
+            AddRow(positionGrid, 5, "角度", _angleBox);
+            AddRow(positionGrid, 6, "对齐", Flow(_alignBox, _valignBox));
 
-            var t3 = CreateGrid(5);
-            style.Controls.Add(t3);
+            var styleGrid = CreateGrid(5);
+            style.Controls.Add(styleGrid);
             _fontNameBox = NewCombo(FontFamily.Families.Length > 0 ? Array.ConvertAll(FontFamily.Families, f => f.Name) : new[] { "宋体" });
             _fontSizeBox = NewNumber(4, 96, 1);
             _boldBox = new CheckBox { Text = "粗体", AutoSize = true };
@@ -93,10 +93,10 @@ namespace PrintApp
             _colorPreview = new Panel { Width = 42, Height = 24, BorderStyle = BorderStyle.FixedSingle, BackColor = _selectedColor, Margin = new Padding(0, 4, 8, 0) };
             var colorButton = new Button { Text = "选择颜色", Width = 90, Height = 28 };
             colorButton.Click += (_, _) => ChooseColor();
-            AddRow(t3, 0, "字体", _fontNameBox);
-            AddRow(t3, 1, "字号", _fontSizeBox);
-            AddRow(t3, 2, "字形", Flow(_boldBox, _italicBox, _underlineBox));
-            AddRow(t3, 3, "颜色", Flow(_colorPreview, colorButton));
+            AddRow(styleGrid, 0, "字体", _fontNameBox);
+            AddRow(styleGrid, 1, "字号", _fontSizeBox);
+            AddRow(styleGrid, 2, "字形", Flow(_boldBox, _italicBox, _underlineBox));
+            AddRow(styleGrid, 3, "颜色", Flow(_colorPreview, colorButton));
 
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 48, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(0, 8, 12, 0) };
             var cancel = new Button { Text = "取消", Width = 80, Height = 30, DialogResult = DialogResult.Cancel };
