@@ -54,8 +54,8 @@ namespace PrintApp
             try
             {
                 // 单位是 mm -> 转 px（模板自身单位）
-                float dx = mmX / 25.4f * (_template.SourcedpiX > 0 ? _template.SourcedpiX : 96f);
-                float dy = mmY / 25.4f * (_template.SourcedpiY > 0 ? _template.SourcedpiY : 96f);
+                float dx = mmX / 25.4f * TemplateDpiX;
+                float dy = mmY / 25.4f * TemplateDpiY;
 
                 foreach (var item in _template.Items)
                 {

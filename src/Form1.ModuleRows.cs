@@ -19,7 +19,7 @@ using PrintApp.Services;
 
 namespace PrintApp;
 
-/// <summary>主窗体 - 打开Excel → 选模板(.printbg) → 预览 → 打印</summary>
+/// <summary>主窗体 - 打开Excel → 选模板(.template.json / .dtz) → 预览 → 打印</summary>
 public partial class Form1 : Form
 {
     /// <summary>
@@ -364,7 +364,7 @@ public partial class Form1 : Form
     /// </summary>
     private static void ApplyVoucherCoverDateParts(DataRow row)
     {
-        var start = (row.Table.Columns.Contains("起始时间") && row["起始时间"] is DateTime value ? value.Date : CurrentMonthStart().Date);
+        var start = (row.Table.Columns.Contains("起始时间") && row["起始时间"] is DateTime startValue ? startValue.Date : CurrentMonthStart().Date);
         var end = row.Table.Columns.Contains("截止时间") && row["截止时间"] is DateTime endValue
             ? endValue.Date
             : CurrentMonthEnd(start).Date;

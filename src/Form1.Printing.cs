@@ -39,7 +39,7 @@ namespace PrintApp
             // below.
             var data = GetRowData(_currentRowIndex);
 
-            float paperWidthMm, paperHeightMm;
+            float paperWidthPx, paperHeightPx;
             float templatePixelWidth = 0, templatePixelHeight = 0;
             bool hasBackgroundImage = _template.BackgroundImage != null;
 
@@ -62,37 +62,37 @@ namespace PrintApp
                 // the paper size itself.
                 if (originalWidth > 0 && templatePixelWidth < originalWidth * 0.5f)
                 {
-                    paperWidthMm = originalWidth;
-                    paperHeightMm = originalHeight;
+                    paperWidthPx = originalWidth;
+                    paperHeightPx = originalHeight;
                 }
                 else
                 {
-                    paperWidthMm = templatePixelWidth;
-                    paperHeightMm = templatePixelHeight;
+                    paperWidthPx = templatePixelWidth;
+                    paperHeightPx = templatePixelHeight;
                 }
             }
             else if (_template.PWidth > 0 && _template.PHeight > 0)
             {
-                paperWidthMm = _template.PWidth * effectiveDpiX;
-                paperHeightMm = _template.PHeight * effectiveDpiY;
+                paperWidthPx = _template.PWidth * effectiveDpiX;
+                paperHeightPx = _template.PHeight * effectiveDpiY;
             }
             else
             {
                 // With no image and no PWidth/PHeight, a fixed default size multiplied by the DPI
                 // is used.
-                paperWidthMm = 8.267716f * effectiveDpiX;
-                paperHeightMm = 11.692914f * effectiveDpiY;
+                paperWidthPx = 8.267716f * effectiveDpiX;
+                paperHeightPx = 11.692914f * effectiveDpiY;
             }
 
             // The scale fits the paper inside the panel with a 20-pixel margin on each side and
             // never enlarges past 1. Example: an 840-wide panel and 816-wide paper give 800/816 ≈
             // 0.98, and the smaller of the width and height ratios wins. A panel under 40 pixels
             // gives a non-positive ratio, which is replaced by 0.2.
-            float scale = Math.Min((_previewPanel.ClientSize.Width - 40) / paperWidthMm, (_previewPanel.ClientSize.Height - 40) / paperHeightMm);
+            float scale = Math.Min((_previewPanel.ClientSize.Width - 40) / paperWidthPx, (_previewPanel.ClientSize.Height - 40) / paperHeightPx);
             if (scale <= 0) scale = 0.2f;
             if (scale > 1.0f) scale = 1.0f;
             float offsetX = 20, offsetY = 20;
-            var paperRect = new RectangleF(offsetX, offsetY, paperWidthMm * scale, paperHeightMm * scale);
+            var paperRect = new RectangleF(offsetX, offsetY, paperWidthPx * scale, paperHeightPx * scale);
 
             g.FillRectangle(Brushes.White, paperRect);
             if (hasBackgroundImage)
@@ -114,15 +114,15 @@ namespace PrintApp
             float templateToPaperXScale = 1f, templateToPaperYScale = 1f;
             if (hasBackgroundImage)
             {
-                if (paperWidthMm == templatePixelWidth && _template.PWidth > 0 && effectiveDpiX > 0)
+                if (paperWidthPx == templatePixelWidth && _template.PWidth > 0 && effectiveDpiX > 0)
                 {
-                    float originalPaperWidthMm = _template.PWidth * effectiveDpiX;
-                    templateToPaperXScale = templatePixelWidth / originalPaperWidthMm;
+                    float originalPaperWidthPx = _template.PWidth * effectiveDpiX;
+                    templateToPaperXScale = templatePixelWidth / originalPaperWidthPx;
                 }
-                if (paperHeightMm == templatePixelHeight && _template.PHeight > 0 && effectiveDpiY > 0)
+                if (paperHeightPx == templatePixelHeight && _template.PHeight > 0 && effectiveDpiY > 0)
                 {
-                    float originalPaperHeightMm = _template.PHeight * effectiveDpiY;
-                    templateToPaperYScale = templatePixelHeight / originalPaperHeightMm;
+                    float originalPaperHeightPx = _template.PHeight * effectiveDpiY;
+                    templateToPaperYScale = templatePixelHeight / originalPaperHeightPx;
                 }
             }
 
@@ -162,8 +162,8 @@ namespace PrintApp
                         {
                             // A multiline item with no stored size stretches to the paper's right
                             // and bottom edges.
-                            width = item.Width > 0 ? item.Width * templateToPaperXScale * scale : (paperWidthMm - templatePixelX) * scale;
-                            height = item.Height > 0 ? item.Height * templateToPaperYScale * scale : (paperHeightMm - templatePixelY) * scale;
+                            width = item.Width > 0 ? item.Width * templateToPaperXScale * scale : (paperWidthPx - templatePixelX) * scale;
+                            height = item.Height > 0 ? item.Height * templateToPaperYScale * scale : (paperHeightPx - templatePixelY) * scale;
                         }
                         else
                         {
@@ -262,7 +262,7 @@ namespace PrintApp
 
                     try
                     {
-                        var r = new RectangleF(posX, posY, width, height);
+                        var boxRect = new RectangleF(posX, posY, width, height);
 
                         if (!string.IsNullOrEmpty(text))
                         {
@@ -283,7 +283,7 @@ namespace PrintApp
                                 // Width is over 100. Narrower money boxes are drawn as plain text.
                                 if (item.Distribute || ((item.Format == "4" || item.Format == "货币数字") && item.Width > 100))
                                 {
-                                    DrawStringDistributed(g, text, fontFamily, fontSize, fontBrush, r, item, scale);
+                                    DrawStringDistributed(g, text, fontFamily, fontSize, fontBrush, boxRect, item, scale);
                                 }
                                 else if (hasManualBreak || isMultilineLayout)
                                 {
@@ -297,13 +297,13 @@ namespace PrintApp
                                     while (currentFontSize > minFontSize)
                                     {
                                         using var testFont = new Font(fontFamily, currentFontSize);
-                                        var measured = g.MeasureString(text, testFont, (int)r.Width, sf);
-                                        if (measured.Height <= r.Height) break;
+                                        var measured = g.MeasureString(text, testFont, (int)boxRect.Width, sf);
+                                        if (measured.Height <= boxRect.Height) break;
                                         currentFontSize -= 0.5f * scale;
                                         if (currentFontSize < minFontSize) currentFontSize = minFontSize;
                                     }
                                     using var font = new Font(fontFamily, Math.Max(currentFontSize, 0.5f));
-                                    g.DrawString(text, font, fontBrush, r, sf);
+                                    g.DrawString(text, font, fontBrush, boxRect, sf);
                                 }
                                 else
                                 {
@@ -329,7 +329,7 @@ namespace PrintApp
                                     using var font = new Font(fontFamily, Math.Max(currentFontSize, 0.5f));
                                     // The 1-pixel X offset keeps the first glyph off the box's
                                     // left border.
-                                    g.DrawString(text, font, fontBrush, r.X + 1f, r.Y);
+                                    g.DrawString(text, font, fontBrush, boxRect.X + 1f, boxRect.Y);
                                 }
                             }
                         }
@@ -343,8 +343,7 @@ namespace PrintApp
                             if (_fieldOverrides.ContainsKey(overrideKey))
                             {
                                 using var underlinePen = new Pen(Color.OrangeRed, 1.5f);
-                                var r2 = new RectangleF(posX, posY, width, height);
-                                g.DrawLine(underlinePen, r2.X, r2.Bottom - 1, r2.Right, r2.Bottom - 1);
+                                g.DrawLine(underlinePen, boxRect.X, boxRect.Bottom - 1, boxRect.Right, boxRect.Bottom - 1);
                             }
                         }
                     }
@@ -430,8 +429,7 @@ namespace PrintApp
                     for (int i = 0; i < pureNumber.Length && i < totalColumns; i++)
                     {
                         char c = pureNumber[pureNumber.Length - 1 - i];
-                        int col = i;
-                        float x = rect.Right - (col + 1) * cellWidth;
+                        float x = rect.Right - (i + 1) * cellWidth;
                         RectangleF cellRect = new RectangleF(x, rect.Y, cellWidth, rect.Height);
                         g.DrawString(c.ToString(), font, brush, cellRect, sf);
 
@@ -439,7 +437,7 @@ namespace PrintApp
                         // When all 11 cells hold digits, no sign is drawn.
                         if (i == pureNumber.Length - 1 && i + 1 < totalColumns)
                         {
-                            float yenX = rect.Right - (col + 2) * cellWidth;
+                            float yenX = rect.Right - (i + 2) * cellWidth;
                             RectangleF yenRect = new RectangleF(yenX, rect.Y, cellWidth, rect.Height);
                             g.DrawString("￥", font, brush, yenRect, sf);
                         }
@@ -744,8 +742,7 @@ namespace PrintApp
             // Indexes outside the grid, or a missing grid, count as not voided, so such rows are
             // never skipped.
             if (rowIndex < 0 || _dataGrid == null || rowIndex >= _dataGrid.Rows.Count) return false;
-            var row = _dataGrid.Rows[rowIndex];
-            return IsVoidedGridRow(row);
+            return IsVoidedGridRow(_dataGrid.Rows[rowIndex]);
         }
 
         private PrintDocument CreatePrintDocumentBase()

@@ -16,7 +16,6 @@ using System.Text.Json;
 using OfficeOpenXml;
 using PrintApp.Models;
 using PrintApp.Services;
-using CoreDtzFileReader = PrintApp.Services.DtzFileReader;
 
 namespace PrintApp;
 
@@ -81,7 +80,6 @@ public partial class Form1 : Form
         var records = selectedRows
             .Select(GetPrintableRecordByPreviewIndex)
             .Where(r => r != null)
-            .Select(r => r!)
             .Distinct()
             .ToList();
         if (records.Count == 0)
@@ -152,7 +150,6 @@ public partial class Form1 : Form
             records = SelectedGridRowIndexes()
                 .Select(GetPrintableRecordByPreviewIndex)
                 .Where(r => r != null)
-                .Select(r => r!)
                 .Distinct()
                 .ToList();
         }

@@ -174,14 +174,14 @@ namespace PrintApp
 
         private void ConfigureGeneratedGridEditability(RegisteredPrintView view)
         {
-            var singleRowEditable = view == RegisteredPrintView.Deposit;
+            var depositEditable = view == RegisteredPrintView.Deposit;
             var checkEditable = view == RegisteredPrintView.Check;
             var settlementEditable = view == RegisteredPrintView.Settlement;
-            _dataGrid.ReadOnly = !singleRowEditable && !checkEditable && !settlementEditable;
+            _dataGrid.ReadOnly = !depositEditable && !checkEditable && !settlementEditable;
             foreach (DataGridViewColumn column in _dataGrid.Columns)
             {
                 var name = column.DataPropertyName;
-                var editable = singleRowEditable && name != "列3"
+                var editable = depositEditable && name != "列3"
                     || checkEditable && IsEditableCheckColumn(name)
                     || settlementEditable && IsEditableSettlementColumn(name);
                 column.ReadOnly = !editable;
@@ -458,9 +458,9 @@ namespace PrintApp
             var min = ScaleForDpi(GetGridColumnMinimumWidth(column));
             var max = ScaleForDpi(GetGridColumnMaximumWidth(column));
             var padding = ScaleForDpi(28);
-            var measureFont = _dataGrid.ColumnHeadersDefaultCellStyle.Font ?? _dataGrid.Font;
+            var headerFont = _dataGrid.ColumnHeadersDefaultCellStyle.Font ?? _dataGrid.Font;
             var contentFont = column.DefaultCellStyle.Font ?? _dataGrid.DefaultCellStyle.Font ?? _dataGrid.Font;
-            var required = TextRenderer.MeasureText(column.HeaderText ?? "", measureFont).Width + padding;
+            var required = TextRenderer.MeasureText(column.HeaderText ?? "", headerFont).Width + padding;
             var sampleCount = Math.Min(_dataGrid.Rows.Count, 80);
             for (int i = 0; i < sampleCount; i++)
             {
@@ -607,13 +607,13 @@ namespace PrintApp
 
             var record = new CheckRecord();
             // New records go in at the top, so the first record is the newest.
-            var lastPrintDate = _registeredRecords.FirstOrDefault();
-            if (lastPrintDate != null)
+            var newestRecord = _registeredRecords.FirstOrDefault();
+            if (newestRecord != null)
             {
-                record.PrintDate = lastPrintDate.PrintDate;
-                record.PayerName = lastPrintDate.PayerName;
-                record.PayerAccount = lastPrintDate.PayerAccount;
-                record.PayerBank = lastPrintDate.PayerBank;
+                record.PrintDate = newestRecord.PrintDate;
+                record.PayerName = newestRecord.PayerName;
+                record.PayerAccount = newestRecord.PayerAccount;
+                record.PayerBank = newestRecord.PayerBank;
                 record.TicketNumber = NextTicketNumberForPayer(record.PayerName);
             }
             InsertRegisteredRecordAtTop(record);
@@ -770,8 +770,7 @@ namespace PrintApp
 
         private void EditRegisteredDataRecord()
         {
-            var record = CurrentEditableRegisteredRecord();
-            EditRegisteredDataRecord(record);
+            EditRegisteredDataRecord(CurrentEditableRegisteredRecord());
         }
 
         private CheckRecord CurrentEditableRegisteredRecord()

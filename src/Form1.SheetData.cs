@@ -154,7 +154,7 @@ namespace PrintApp
         }
 
         /// <summary>
-        /// 按您的命名规则，把 SheetIndex 持久化到 .dtz（写到 Datafileindex 字段）
+        /// 把选中 Sheet 的序号（从 1 起）写入模板的 Datafileindex 字段并保存模板
         /// </summary>
         private void SaveSheetIndexToTemplate(List<string> sheetNames, string selectedSheet)
         {
@@ -259,8 +259,7 @@ namespace PrintApp
 
                 // Clamps the 1-based value into the selector's range. Row index 0 gives 1, and a
                 // stale index past a five-row grid is capped at 5.
-                int value = Math.Min(Math.Max(_currentRowIndex + 1, (int)_rowSelector.Minimum), maximum);
-                _rowSelector.Value = value;
+                _rowSelector.Value = Math.Min(Math.Max(_currentRowIndex + 1, (int)_rowSelector.Minimum), maximum);
                 _suppressSelectionSync = false;
 
                 // 如果是注册模板，自动填充左侧输入框
@@ -864,10 +863,10 @@ namespace PrintApp
 
             // Falls back to the name of the folder holding the template's data file:
             // "reports/UnitA/data.xlsx" gives "UnitA". With no data file name, the result is "".
-            var templatePath = _template?.Datafilename ?? "";
-            var subjectBasket = string.IsNullOrWhiteSpace(templatePath) ? "" : Path.GetDirectoryName(templatePath);
-            if (!string.IsNullOrWhiteSpace(subjectBasket))
-                return Path.GetFileName(subjectBasket.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)) ?? "";
+            var dataFileName = _template?.Datafilename ?? "";
+            var dataFolder = string.IsNullOrWhiteSpace(dataFileName) ? "" : Path.GetDirectoryName(dataFileName);
+            if (!string.IsNullOrWhiteSpace(dataFolder))
+                return Path.GetFileName(dataFolder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)) ?? "";
 
             return "";
         }

@@ -283,7 +283,7 @@ namespace PrintApp
 
         private TextBox NewInputBox()
         {
-            var box = new TextBox
+            return new TextBox
             {
                 Dock = DockStyle.Fill,
                 BorderStyle = BorderStyle.FixedSingle,
@@ -291,7 +291,6 @@ namespace PrintApp
                 BackColor = Color.FromArgb(249, 250, 251),
                 Margin = new Padding(0, 2, 0, 2)
             };
-            return box;
         }
 
         private Button CreateSmallActionButton(string text)

@@ -340,8 +340,8 @@ namespace PrintApp
             const float size = 10f;
             for (int i = 0; i < handles.Length; i++)
             {
-                var hr = new RectangleF(handles[i].X - size / 2, handles[i].Y - size / 2, size, size);
-                if (hr.Contains(pt)) return i;
+                var handleRect = new RectangleF(handles[i].X - size / 2, handles[i].Y - size / 2, size, size);
+                if (handleRect.Contains(pt)) return i;
             }
             return -1;
         }
@@ -537,10 +537,10 @@ namespace PrintApp
             if (_selectedItem != null)
             {
                 var rect = GetItemScreenRect(_selectedItem);
-                int h = HitTestHandle(pt, rect);
-                if (h >= 0)
+                int handle = HitTestHandle(pt, rect);
+                if (handle >= 0)
                 {
-                    _activeHandle = h;
+                    _activeHandle = handle;
                     _resizeStartScreen = pt;
                     _resizeStartW = Math.Max(_selectedItem.Width, 40);
                     _resizeStartH = Math.Max(_selectedItem.Height, 16);
