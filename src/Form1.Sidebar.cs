@@ -393,8 +393,7 @@ namespace PrintApp
             record.HandlerPhone = _inputHandlerPhone!.Text.Trim();
             record.SettlementMark = _inputSettlementMark!.Text.Trim();
             record.Notes = _inputNotes!.Text.Trim();
-            var amountText = _inputAmount!.Text.Replace("¥", "").Replace("￥", "").Replace(",", "").Trim();
-            record.Amount = BusinessValueParser.TryParseAmount(amountText, out var amount) ? amount : 0;
+            record.Amount = BusinessValueParser.TryParseAmount(_inputAmount!.Text, out var amount) ? amount : 0;
             SyncPartiesFromRecord(record);
             SyncRegistryGridToStore(true);
             RefreshRegisteredPrintData();
@@ -406,12 +405,12 @@ namespace PrintApp
         {
             SaveInputRecord(false);
             var record = new CheckRecord { PrintDate = DateTime.Today };
-            var last = _registeredRecords!.FirstOrDefault();
-            if (last != null)
+            var newestRecord = _registeredRecords!.FirstOrDefault();
+            if (newestRecord != null)
             {
-                record.PayerName = last.PayerName;
-                record.PayerAccount = last.PayerAccount;
-                record.PayerBank = last.PayerBank;
+                record.PayerName = newestRecord.PayerName;
+                record.PayerAccount = newestRecord.PayerAccount;
+                record.PayerBank = newestRecord.PayerBank;
                 record.TicketNumber = NextTicketNumberForPayer(record.PayerName, null);
             }
             InsertRegisteredRecordAtTop(record);
